@@ -1,0 +1,44 @@
+using DevComponents.DotNetBar;
+using System.Windows.Forms;
+
+namespace UIBase.Controller
+{
+    /// <summary>
+    /// Makes an AdvPropertyGrid show Projection values by their description and claim the editor
+    /// for Projection properties.
+    /// </summary>
+    public class PropertyGrid_ProjectionAdapter
+    {
+        public void Adapt(AdvPropertyGrid propertyGrid)
+        {
+            propertyGrid.ProvideUITypeEditor += propertyGrid_ProvideUITypeEditor;
+            // Both handlers share one name; the overload is picked by each event's argument type.
+            propertyGrid.ConvertPropertyValueToString += propertyGrid_ProvideUITypeEditor;
+        }
+
+        void propertyGrid_ProvideUITypeEditor(object sender, ProvideUITypeEditorEventArgs e)
+        {
+            if(e.PropertyDescriptor.PropertyType == typeof(Projection))
+            {
+                var control = sender as Control;
+                if(control != null)
+                {
+                    control.FindForm();
+                }
+
+                // Marks the editor as handled for Projection properties even though no editor
+                // instance is assigned here.
+                e.EditorSpecified = true;
+            }
+        }
+
+        void propertyGrid_ProvideUITypeEditor(object sender, ConvertValueEventArgs e)
+        {
+            if(e.TypedValue is Projection)
+            {
+                e.StringValue = (e.TypedValue as Projection).GetDescription();
+                e.IsConverted = true;
+            }
+        }
+    }
+}
