@@ -1,0 +1,7 @@
+namespace UIBase.Model
+{
+    public interface IUIModelBase
+    {
+        bool IsDirty { get; set; }
+    }
+}
