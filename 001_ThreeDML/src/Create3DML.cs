@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using ThreeDML.Acute;
 using ThreeDML.Db;
-using ThreeDML.Ext;
 using ThreeDML.FeatureLayer;
 using ThreeDML.Models;
 using ThreeDML.Pyramid;
@@ -128,7 +127,7 @@ namespace ThreeDML
             CopyExisting3DMLtoCache();
 
             // Create/Open Storage
-            var dbDriver = DbDriver.SQLite(TargetFile, sharingEnabled: false);
+            var dbDriver = DbDriver.SQLite(TargetFile);
             var dbWriter = new Project3DMLRepository(dbDriver);
 
             if (PreviewMode && (MeshLayerSources.Count != 1 || ClassificationLayerSources.Count != 0))

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using CmnUtils;
 using ThreeDML.Db;
+using ThreeDML.IO;
 using ThreeDML.Pyramid;
 
 using L4CBWrapper;
@@ -64,7 +65,7 @@ namespace ThreeDML
             var rnd = new Random();
             var request = Enumerable.Repeat(0, 32).Select(i => rnd.Next()).ToArray();
             int[] licenseActiveDateRand = (int[])request.Clone();
-            NativeMethods.InitTE(licenseActiveDateRand, null);
+            L4CBWrapper.NativeMethods.InitTE(licenseActiveDateRand, null);
             // Only the low byte of each of the first eight ints is compared. Any other total,
             // including 0 when nothing changed, throws a LicenseException.
             bool isLicensed = Enumerable.Range(0, 8).Select(i => (byte)licenseActiveDateRand[i] ^ (byte)request[i]).Sum() ==

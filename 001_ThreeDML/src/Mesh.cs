@@ -1,9 +1,6 @@
 using ThreeDML.Db;
-using ThreeDML.RenderingOperations;
 using System;
 using System.Collections.Generic;
-using aw = ThreeDML.AsposeWrapper;
-using ThreeDML.ThreeJSModel;
 
 namespace ThreeDML
 {

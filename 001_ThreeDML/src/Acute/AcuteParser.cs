@@ -11,9 +11,6 @@ using System.Xml.Linq;
 using Microsoft.Win32;
 
 using UIBase;
-using UIBase.Visualizer;
-using ThreeDML.Helpers;
-using Index = UIBase.Visualizer.Index;
 
 namespace ThreeDML.Acute
 {
@@ -610,7 +607,7 @@ namespace ThreeDML.Acute
 
         List<Index> TileNodes = new List<Index>();
 
-        IEnumerable<UIBase.Visualizer.Index> EnumerateTileNodes()
+        IEnumerable<Index> EnumerateTileNodes()
         {
             // TileNodes is reset on each enumeration, so GetTileNodes reflects only the most
             // recent pass.

@@ -4,6 +4,7 @@ using System.Linq;
 using log4net;
 using ThreeDML.Acute;
 using ThreeDML.Db;
+using ThreeDML.IO;
 using ThreeDML.Pyramid;
 using ThreeDML.Properties;
 using UIBase;

@@ -293,7 +293,7 @@ public class _ELMERIOParser : IHirarchialMeshParser, IEnumerable<Index>
                 
                 if (skipByResume)
                 {
-                    ResumeInfo.ReportSkipped();
+                    ResumeInfo.ReportSkipped(1);
                 }
                 else
                 {

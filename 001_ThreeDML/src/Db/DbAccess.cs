@@ -1,5 +1,4 @@
 using System.Data.Common;
-using ThreeDML.Mesh;
 
 namespace ThreeDML.Db
 {

@@ -4,8 +4,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ThreeDML.Mesh;
-using ThreeDML.Utils;
 
 namespace ThreeDML.Db
 {

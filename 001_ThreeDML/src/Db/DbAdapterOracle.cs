@@ -406,6 +406,22 @@ where table_name=upper('{0}')";}
 
         public override string GetFeatureTableSrid => "SELECT SRID FROM all_sdo_geom_metadata where table_name = upper(:tableName)";
 
+        /// <summary>
+        /// The layer table's columns, with the type names of Type2DbType.
+        /// </summary>
+        public override string GetFeatureTableAttributes => @"select column_name as ""Name"",
+                case data_type when 'NUMBER' then 'int' when 'FLOAT' then 'double precision' when 'NVARCHAR2' then 'NVARCHAR2(2000)' else data_type end as ""Type""
+                from user_tab_columns where table_name = upper('{0}') and data_type <> 'SDO_GEOMETRY' order by column_id";
+
+        /// <summary>
+        /// The geometry type the layer's spatial index records (GeometryCollection unless the index
+        /// names one); Unknown before the index exists.
+        /// </summary>
+        public override string GetFeatureTableGeometryType => @"select case max(m.sdo_layer_gtype) when 'POINT' then 'Point' when 'LINE' then 'LineString'
+                when 'POLYGON' then 'Polygon' when 'MULTIPOINT' then 'MultiPoint' when 'MULTILINE' then 'MultiLineString'
+                when 'MULTIPOLYGON' then 'MultiPolygon' when 'COLLECTION' then 'GeometryCollection' else 'Unknown' end
+                from user_sdo_index_info i join user_sdo_index_metadata m on m.sdo_index_name = i.index_name where i.table_name = upper(:TableName)";
+
         public override string SpatialRefSys_WKTColumn => "wktext";
 
         public override string FeatureLayerTablePrefix => "FL";

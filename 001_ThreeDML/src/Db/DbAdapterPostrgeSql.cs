@@ -230,6 +230,15 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
         // db name must be kept lower case due to the query
         public override string GetFeatureTableSrid => "select srid from geometry_columns where f_table_name = lower(@TableName)";
 
+        /// <summary>
+        /// The layer table's columns, with the type names of Type2DbType.
+        /// </summary>
+        public override string GetFeatureTableAttributes => @"select column_name as ""Name"",
+                case data_type when 'character varying' then 'varchar' when 'timestamp without time zone' then 'timestamp' when 'USER-DEFINED' then udt_name else data_type end as ""Type""
+                from information_schema.columns where table_schema = 'public' and table_name = lower('{0}') order by ordinal_position";
+
+        public override string GetFeatureTableGeometryType => "select type from geometry_columns where f_table_name = lower(@TableName)";
+
 
 
         public override string SpatialRefSys_WKTColumn => "srtext";

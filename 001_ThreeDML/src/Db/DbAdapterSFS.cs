@@ -129,6 +129,21 @@ namespace ThreeDML.Db
             get { return SFSDbCommands.GetMeshSizesInArea.ToString(); }
         }
 
+        // The SFS store is read-only: it has no queries that write.
+        public override string[] CreateSchemaQuery => throw new NotSupportedException();
+
+        public override string[] CreateBlobTables => throw new NotSupportedException();
+
+        public override string CreateSpatialIndex => throw new NotSupportedException();
+
+        public override string CreateSpatialReference => throw new NotSupportedException();
+
+        public override string GetInsertedId => throw new NotSupportedException();
+
+        public override string InsertSpatialFeature => throw new NotSupportedException();
+
+        public override string InsertSpatialFeatureWithId => throw new NotSupportedException();
+
         public override DbConnection OpenConnection(string connectionString)
         {
             DbConnection connection = new SFSDbConnection { ConnectionString = connectionString };

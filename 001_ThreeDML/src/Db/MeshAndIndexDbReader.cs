@@ -6,7 +6,6 @@ using System.Data.Common;
 using System.Linq;
 using ThreeDML;
 using System.Globalization;
-using ThreeDML.Util;
 
 namespace ThreeDML.Db
 {

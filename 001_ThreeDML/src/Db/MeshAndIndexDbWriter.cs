@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Linq;
 using ThreeDML;
 using System.Data;
-using ThreeDML.Util;
 
 namespace ThreeDML.Db
 {

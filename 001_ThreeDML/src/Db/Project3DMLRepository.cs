@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime;
 using System.Threading.Tasks;
 using ThreeDML;
-using ThreeDML.AerialTriangulation;
 using ThreeDML.Db;
 using ThreeDML.FeatureLayer;
 using ThreeDML.Properties;

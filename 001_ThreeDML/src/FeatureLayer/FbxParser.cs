@@ -9,7 +9,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using ThreeDML.Util;
 using UIBase;
 
 namespace ThreeDML.FeatureLayer

@@ -4,9 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using ThreeDML.Util;
 using UIBase;
-using UIBase.Extensions;
 
 namespace ThreeDML.FeatureLayer
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ThreeDML.Db;
+using ThreeDML.IO;
 
 namespace ThreeDML.FeatureLayer
 {

@@ -24,6 +24,11 @@ namespace ThreeDML.Pyramid
             MaxZ = maxz;
         }
 
+        public Box3D ToBox3D()
+        {
+            return new Box3D { MinX = MinX, MinY = MinY, MinZ = MinZ, MaxX = MaxX, MaxY = MaxY, MaxZ = MaxZ };
+        }
+
         /// <summary>
         /// New child objects are built on each access; callers depend on value equality, not on
         /// reference identity.
