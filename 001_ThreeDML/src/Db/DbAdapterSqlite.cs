@@ -30,6 +30,24 @@ namespace ThreeDML.Db
             {
                 spatialite_init(0);
             }
+            else
+            {
+                // SpatiaLite is linked to the system's SQLite: the provider must use that one too.
+                NativeLibrary.SetDllImportResolver(typeof(SQLiteConnection).Assembly,
+                    (name, assembly, path) => name == "e_sqlite3" ? NativeLibrary.Load("libsqlite3.so.0") : IntPtr.Zero);
+            }
+        }
+
+        /// <summary>
+        /// Off Windows each connection loads the system's SpatiaLite module.
+        /// </summary>
+        private static void LoadSpatiaLite(SQLiteConnection connection)
+        {
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                connection.EnableExtensions(true);
+                connection.LoadExtension("mod_spatialite");
+            }
         }
 
         /// <summary>
@@ -168,6 +186,7 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
         {
             SQLiteConnection connection = new SQLiteConnection(connectionString);
             connection.Open();
+            LoadSpatiaLite(connection);
             using (SQLiteCommand cmd = connection.CreateCommand())
             {
                 // synchronous=Off trades durability on power loss for write speed. It is a
@@ -182,6 +201,7 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
         {
             var conn = new SQLiteConnection(connectionString);
             await conn.OpenAsync();
+            LoadSpatiaLite(conn);
             var cmd = conn.CreateCommand();
             try
             {
@@ -246,12 +266,11 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
 
 
         /// <summary>
-        /// last_insert_rowid() picks up the feature rowid just inserted. This insert fills GeomArea
-        /// but never the length column, unlike InsertSpatialFeatureWithId.
+        /// last_insert_rowid() picks up the feature rowid just inserted.
         /// </summary>
         public override string InsertSpatialFeature => "insert into {0} ("+ Feature.GEOMETRY_COLUMN +@" {1} ) values (GeomFromWKB(@"+ Feature.GEOMETRY_COLUMN +", @Srid) {2} );"
-                                                    + "insert into {0}_SpatialIndex (" + Feature.FID_COLUMN + ",MinX, MinY, MaxX, MaxY," + Feature.GEOMETRY_AREA + ") "
-                                                    + "values (last_insert_rowid(), @MinX,@MinY, @MaxX, @MaxY, @GeomArea)" + GetInsertedId;
+                                                    + "insert into {0}_SpatialIndex (" + Feature.FID_COLUMN + ",MinX, MinY, MaxX, MaxY," + Feature.GEOMETRY_AREA + ", " + Feature.GEOMETRY_LEN + ") "
+                                                    + "values (last_insert_rowid(), @MinX,@MinY, @MaxX, @MaxY, @GeomArea, @GeomLen)" + GetInsertedId;
 
         public override string InsertSpatialFeatureWithId => "insert into {0} (" + Feature.FID_COLUMN + ", "+ Feature.GEOMETRY_COLUMN +@" {1} ) values (@" + Feature.FID_COLUMN + ", GeomFromWKB(@" + Feature.GEOMETRY_COLUMN + @", @Srid) {2});"
                                                              + "insert into {0}_SpatialIndex (" + Feature.FID_COLUMN + ", MinX, MinY, MaxX, MaxY, "+ Feature.GEOMETRY_AREA +", "+ Feature.GEOMETRY_LEN +") "
@@ -271,9 +290,9 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
 
         public override string GetFeatureTableAttributes => "Pragma table_info({0});";
 
-        public override string GetFeatureTableSrid => "SELECT srid FROM geometry_columns where f_table_name = @TableName;";
+        public override string GetFeatureTableSrid => "SELECT srid FROM geometry_columns where f_table_name = lower(@TableName);";
 
-        public override string GetFeatureTableGeometryType => "SELECT type FROM geometry_columns where f_table_name = @TableName;";
+        public override string GetFeatureTableGeometryType => "SELECT CAST(geometry_type % 1000 AS TEXT) FROM geometry_columns where f_table_name = lower(@TableName);";
 
         public override string SpatialRefSys_WKTColumn => "srtext";
     }

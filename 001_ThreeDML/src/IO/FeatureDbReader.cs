@@ -30,14 +30,14 @@ namespace ThreeDML.IO
                 }
                 else
                 {
-                    // For SQLite the area filter is used only when the table has both geometry
-                    // area and length columns; otherwise all features are returned and the area is
-                    // ignored.
+                    // For SQLite the area filter is used only when the layer's spatial index table
+                    // has both geometry area and length columns; otherwise all features are
+                    // returned and the area is ignored.
                     if (Adapter is DbAdapterSqlite)
                     {
                         var hasArea = false;
                         var hasLen = false;
-                        using (var command = Adapter.Command(conn, string.Format(System.Globalization.CultureInfo.CurrentCulture, Adapter.GetFeatureTableAttributes, featureLayer.TableName)))
+                        using (var command = Adapter.Command(conn, string.Format(System.Globalization.CultureInfo.CurrentCulture, Adapter.GetFeatureTableAttributes, featureLayer.TableName + "_spatialindex")))
                         using (var reader = command.ExecuteReader())
                         {
                             while (reader.Read())
