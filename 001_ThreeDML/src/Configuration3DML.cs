@@ -44,7 +44,7 @@ namespace ThreeDML
 
         public int MiniTree_PartitionSize { get; set; } = 1000;
 
-        public int QuadTree_BuildAlgorithm { get; set; } = 1;
+        public int QuadTree_BuildAlgorithm { get; set; } = 2;
 
         public double QuadTree_DefaultBestResolution { get; set; } = 0.05;
 

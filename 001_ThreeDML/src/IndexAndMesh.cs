@@ -4,6 +4,9 @@ namespace ThreeDML
     {
         public Index Index { get; set; }
 
-        public Mesh Mesh { get; set; }
+        /// <summary>
+        /// An empty mesh (no data) unless one is given.
+        /// </summary>
+        public Mesh Mesh { get; set; } = new Mesh();
     }
 }

@@ -77,8 +77,9 @@ namespace UIBase
         {
             _isEquatorFirstAxis = true;
             _reference = new SpatialReference(string.Format(CultureInfo.InvariantCulture,
-                "+proj=ortho +lat_0={1} +lon_0={0} +x_0=0 +y_0=0 +datum=WGS84 +units=m +no_defs", longitude, latitude));
-            _reference.SetProjCS(string.Format(CultureInfo.InvariantCulture, "Local ENU {0} {1}", longitude, latitude));
+                "PROJCS[\"Local ENU {0} {1}\",GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433]]," +
+                "PROJECTION[\"Orthographic\"],PARAMETER[\"latitude_of_origin\",{1}],PARAMETER[\"central_meridian\",{0}],PARAMETER[\"false_easting\",0],PARAMETER[\"false_northing\",0],UNIT[\"metre\",1]]",
+                longitude, latitude));
             _reference.SetAxisMappingStrategy(AxisMappingStrategy.OAMS_TRADITIONAL_GIS_ORDER);
             WKT = Export(_reference);
         }

@@ -81,7 +81,6 @@ namespace OSGeo
         [DllImport(Lib)] internal static extern IntPtr OSRGetAuthorityCode(IntPtr srs, IntPtr key);
         [DllImport(Lib)] internal static extern IntPtr OSRGetAuthorityName(IntPtr srs, IntPtr key);
         [DllImport(Lib)] internal static extern IntPtr OSRGetName(IntPtr srs);
-        [DllImport(Lib)] internal static extern int OSRSetProjCS(IntPtr srs, byte[] name);
         [DllImport(Lib)] internal static extern int OSRIsGeographic(IntPtr srs);
         [DllImport(Lib)] internal static extern int OSRStripVertical(IntPtr srs);
         [DllImport(Lib)] internal static extern double OSRGetLinearUnits(IntPtr srs, IntPtr name);

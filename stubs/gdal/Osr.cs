@@ -44,11 +44,6 @@ namespace OSGeo.OSR
             OSRSetAxisMappingStrategy(Handle, (int)strategy);
         }
 
-        public int SetProjCS(string name)
-        {
-            return Check(OSRSetProjCS(Handle, Utf8(name)));
-        }
-
         public SpatialReference Clone()
         {
             return new SpatialReference(OSRClone(Handle), true);

@@ -1,0 +1,99 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using ThreeDML.Acute;
+using ThreeDML.Db;
+using ThreeDML.Pyramid;
+using UIBase;
+
+namespace ThreeDML.Tests
+{
+    /// <summary>
+    /// Test data and the build steps Create3DML.Execute runs after its licence check.
+    /// </summary>
+    internal static class MeshPipeline
+    {
+        /// <summary>
+        /// A LOD-tree export in UTM 33N: an index XML and two tiles, each a root over two leaves, each
+        /// node a cube model (OBJ in the first tile, COLLADA in the second) about its centre.
+        /// </summary>
+        public static string WriteAcuteExport(string folder)
+        {
+            var tiles = new List<string>();
+            for (int t = 0; t < 2; t++)
+            {
+                var tileFolder = Path.Combine(folder, "Tile_" + t);
+                Directory.CreateDirectory(tileFolder);
+                string extension = t == 0 ? ".obj" : ".dae";
+                double east = t * 200;
+                string Node(string name, double x, double y, double radius, string children = "")
+                {
+                    WriteCube(Path.Combine(tileFolder, name + extension), radius / 2);
+                    return FormattableString.Invariant($"<Node><Center x=\"{x}\" y=\"{y}\" z=\"10\"/><Radius>{radius}</Radius><MinRange>{radius * 4}</MinRange><ModelPath>{name}{extension}</ModelPath>{children}</Node>");
+                }
+                string tree = Node("root", east + 50, 50, 60, Node("a", east + 25, 50, 30) + Node("b", east + 75, 50, 30));
+                File.WriteAllText(Path.Combine(tileFolder, "Tile_" + t + ".xml"), "<LODTreeExport><NumNodes>3</NumNodes><Tile>" + tree + "</Tile></LODTreeExport>");
+                tiles.Add($"<Tile path=\"Tile_{t}/Tile_{t}.xml\"/>");
+            }
+            var index = Path.Combine(folder, "LODTreeExport.xml");
+            File.WriteAllText(index, "<LODTreeExport><ModelOriginMode>NodeCenter</ModelOriginMode><SRS>EPSG:32633</SRS><Local x=\"500000\" y=\"5760000\" z=\"0\"/>" + string.Concat(tiles) + "</LODTreeExport>");
+            return index;
+        }
+
+        private static void WriteCube(string path, double half)
+        {
+            var corners = from x in new[] { -half, half } from y in new[] { -half, half } from z in new[] { -half, half } select new[] { x, y, z };
+            if (path.EndsWith(".obj"))
+            {
+                File.WriteAllLines(path, corners.Select(c => string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}", c[0], c[1], c[2])).Append("f 1 2 4 3"));
+            }
+            else
+            {
+                // Z up, as COLLADA files often are: the height is the file's Z.
+                var values = string.Join(" ", corners.SelectMany(c => new[] { c[0], -c[2], c[1] }).Select(v => v.ToString(CultureInfo.InvariantCulture)));
+                File.WriteAllText(path, "<COLLADA><asset><up_axis>Z_UP</up_axis></asset><library_geometries><geometry><mesh><source id=\"cube-positions\"><float_array id=\"cube-positions-array\" count=\"24\">" + values + "</float_array></source></mesh></geometry></library_geometries></COLLADA>");
+            }
+        }
+
+        /// <summary>
+        /// Create3DML.Execute's steps after the licence check for mesh sources: the project, the mesh
+        /// upload with XplBuilder and XplMerger, the mini-trees, the finished project.
+        /// </summary>
+        public static Project3DML Build(string target, IList<DataSourceMesh> sources, Projection projection, int buildAlgorithm, SynchronizationToken token = null, double bestResolution = 0.05)
+        {
+            token ??= new SynchronizationToken();
+            var dbDriver = DbDriver.SQLite(target);
+            var repository = new Project3DMLRepository(dbDriver);
+            var project = repository.GetProjects().FirstOrDefault()
+                ?? repository.CreateOrUpdate(new Project3DML { Name = "mesh", Projection = projection, WKTFull = projection.GetFullWKT() });
+            project.MaxBestResolution = bestResolution;
+            if (project.State == Project3DMLState.Ready)
+            {
+                return project;
+            }
+
+            var writer = new MeshAndIndexDbWriter(dbDriver, project, token);
+            var settings = Loader3DSettings.Defaults();
+            settings.DuplicateFaces = false;
+            using (var builder = new XplBuilder(settings))
+            using (var merger = new XplMerger(settings))
+            {
+                new UploadAcuteTo3DML(dbDriver, builder, merger, project, writer, sources, token) { BuildAlgorithm = buildAlgorithm }.Execute();
+            }
+            if (token.CancelationRequested)
+            {
+                return project;
+            }
+
+            project.StartMeshIndexId = new MiniTreeBuilder(new MeshAndIndexDbReader(dbDriver, project), writer, new MiniTreeDbWriter(dbDriver, project, null), token).BuildMiniTree();
+            var resolutions = repository.GetProjectResolutionRange(project);
+            project.BestResolution = resolutions[0];
+            project.WorstResolution = resolutions[1];
+            var bbox = repository.GetProjectBBox(project, true);
+            project.MinX = bbox[0]; project.MaxX = bbox[1]; project.MinY = bbox[2]; project.MaxY = bbox[3]; project.MinZ = bbox[4]; project.MaxZ = bbox[5];
+            project.State = Project3DMLState.Ready;
+            return repository.CreateOrUpdate(project);
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using System.IO;
+using System.Linq;
+using ThreeDML.Acute;
+using ThreeDML.Db;
+using UIBase;
+using Xunit;
+
+namespace ThreeDML.Tests
+{
+    public class MeshSourceTests
+    {
+        [Fact]
+        public void AcuteExportListsItsNodesTilesBoxAndProjection()
+        {
+            using var store = new TempStore();
+            var path = MeshPipeline.WriteAcuteExport(store.Folder);
+            var parser = MeshHelper.GenerateMeshParser(path);
+            Assert.IsType<AcuteParser>(parser);
+            Assert.Equal(6, parser.GetNodesCount());
+            Assert.Equal(2, parser.GetTilesCount());
+            Assert.Equal(32633, parser.GetProjection().GetAuthorityCode());
+            Assert.Equal(32633, Create3DML.GetMeshProjection(path).GetAuthorityCode());
+            Assert.Equal(new[] { 500000 - 10.0, -50, 5760050 - 60, 500000 + 310.0, 70, 5760050 + 60 }, parser.GetBBox());
+
+            var nodes = parser.ToList();
+            Assert.Equal(6, nodes.Count);
+            Assert.Equal(2, nodes.Count(n => n.ParentId == -1));
+            Assert.Equal(new[] { 500025.0, 10, 5760050 }, new[] { nodes[1].CenterX, nodes[1].CenterY, nodes[1].CenterZ });
+            Assert.EndsWith(Path.Combine("Tile_0", "a.obj"), nodes[1].MeshPath);
+            Assert.Equal(nodes[0].Id, nodes[1].ParentId);
+            Assert.Null(MeshHelper.GenerateMeshParser(Path.Combine(store.Folder, "model.obj")));
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void MeshSourceIsUploadedIntoALodTreeWithMiniTrees(int buildAlgorithm)
+        {
+            using var store = new TempStore();
+            var path = MeshPipeline.WriteAcuteExport(store.Folder);
+            var project = MeshPipeline.Build(store.Path, new[] { new DataSourceMesh(path, "city", null) }, store.Projection, buildAlgorithm);
+
+            Assert.Equal(Project3DMLState.Ready, project.State);
+            Assert.True(project.StartMeshIndexId > 0);
+            // Leaves are 30 m cubes of 8 vertices, tile roots 60 m cubes.
+            Assert.Equal(System.Math.Sqrt(900 / 8.0), project.BestResolution, 6);
+            if (buildAlgorithm == 2)
+                Assert.True(project.WorstResolution > 60);
+            else
+                Assert.Equal(System.Math.Sqrt(3600 / 8.0), project.WorstResolution, 6);
+            Assert.Equal(new[] { 500010.0, 500290, -20, 40, 5760020, 5760080 }, new[] { project.MinX, project.MaxX, project.MinY, project.MaxY, project.MinZ, project.MaxZ });
+
+            var indexes = new MeshAndIndexDbReader(store.Driver, project).GetIndexAndMesh().Select(i => i.Index).ToList();
+            var originals = indexes.Where(i => i.Source == MeshSource.Original).ToList();
+            Assert.Equal(6, originals.Count(i => i.MeshId != -1));
+            Assert.All(originals, i => Assert.Contains(indexes, parent => parent.Id == i.ParentId));
+            Assert.All(indexes.Where(i => i.ParentId != -3), i => Assert.NotEqual(-1, i.TreeId));
+        }
+    }
+}
