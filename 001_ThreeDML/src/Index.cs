@@ -51,7 +51,17 @@ namespace ThreeDML
 
         public double MaxZ { get; set; }
 
-        public double MinRange { get; set; }
+        private double _minRange;
+
+        /// <summary>
+        /// The viewing distance from which the node is shown. Resolution = 2 * Radius / MinRange, so a
+        /// node given no MinRange takes the one its resolution implies.
+        /// </summary>
+        public double MinRange
+        {
+            get { return _minRange != 0 || Resolution <= 0 ? _minRange : 2 * Radius / Resolution; }
+            set { _minRange = value; }
+        }
 
         public long MeshSize { get; set; }
 

@@ -57,5 +57,32 @@ namespace ThreeDML.Tests
             Assert.All(originals, i => Assert.Contains(indexes, parent => parent.Id == i.ParentId));
             Assert.All(indexes.Where(i => i.ParentId != -3), i => Assert.NotEqual(-1, i.TreeId));
         }
+
+        [Fact]
+        public void BuiltStoreAndXpl3ModelsServeAsMeshSources()
+        {
+            using var store = new TempStore();
+            var path = MeshPipeline.WriteAcuteExport(store.Folder);
+            var tile = Path.Combine(store.Folder, "Tile_0", "Tile_0.xml");
+            File.WriteAllText(tile, File.ReadAllText(tile).Replace("<ModelPath>a.obj", "<Resolution>2</Resolution><ModelPath>a.xpl3"));
+            var xpl3 = new byte[8 + 2 * 24];
+            System.Text.Encoding.ASCII.GetBytes("TMS1").CopyTo(xpl3, 0);
+            System.BitConverter.GetBytes(2).CopyTo(xpl3, 4);
+            System.BitConverter.GetBytes(5.0).CopyTo(xpl3, 8);
+            File.WriteAllBytes(Path.Combine(store.Folder, "Tile_0", "a.xpl3"), xpl3);
+
+            // The source's projection is the project's own object: nothing is reprojected, and an
+            // .xpl3 model is stored as it is.
+            var source = MeshPipeline.Build(store.Path, new[] { new DataSourceMesh(path, "city", store.Projection) }, store.Projection, 1);
+            var sourceMeshes = new MeshAndIndexDbReader(store.Driver, source).GetIndexAndMesh().Where(i => i.Index.Source == MeshSource.Original).ToList();
+            Assert.Contains(sourceMeshes, i => i.Mesh.Data != null && i.Mesh.Data.SequenceEqual(xpl3));
+
+            var copyPath = Path.Combine(store.Folder, "copy.elmerio");
+            Assert.IsType<_ELMERIOParser>(MeshHelper.GenerateMeshParser(store.Path));
+            var copy = MeshPipeline.Build(copyPath, new[] { new DataSourceMesh(store.Path, "copy", null) }, new Projection(32633), 1);
+            var copied = new MeshAndIndexDbReader(DbDriver.SQLite(copyPath), copy).GetIndexAndMesh().Where(i => i.Index.Source == MeshSource.Original).ToList();
+            Assert.Equal(sourceMeshes.Select(i => i.Mesh.Data.Length).OrderBy(l => l), copied.Select(i => i.Mesh.Data.Length).OrderBy(l => l));
+            Assert.Equal(sourceMeshes.Select(i => i.Index.CenterX).OrderBy(x => x), copied.Select(i => i.Index.CenterX).OrderBy(x => x));
+        }
     }
 }
