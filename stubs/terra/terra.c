@@ -6,8 +6,9 @@
  * - Terra3DMLConvert2XPLMulti reads a model from ModelData, or from the file at the path (Wavefront
  *   OBJ "v" lines, COLLADA positions, or its own stream for .xpl3), scales and rotates it, puts the
  *   centre into the target projection (PROJ from Debian) and returns one model with its box, its
- *   resolution (the side of the footprint square each vertex stands for), its footprint as WKB and
- *   the count of its vertices that no classification polygon covers;
+ *   resolution (the side of the footprint square each vertex stands for), and, when it is given
+ *   classification entries, its footprint as WKB and the count of its vertices that no
+ *   classification polygon covers;
  * - Terra3DMLMergeModels joins the inputs' vertices about the new centre, thinned to the resolution,
  *   and centres the result on its box (newDimensions: offsets to the box in metres, then the centre);
  * - the index tree is kept as nodes and its blob is the (ASCII) XML that Terra3DMLIndexExportXml hands
@@ -517,8 +518,12 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
     Model3DMLOut *out = calloc(1, sizeof(Model3DMLOut));
     out->stream = write_stream(&v, &out->streamSize);
     out->UnCategorizedTrianglesCount = uncovered;
-    out->RotatedBoxWKB = wkb;
-    out->RotatedBoxWKBSize = 93;
+    if (count > 0) {
+        out->RotatedBoxWKB = wkb;
+        out->RotatedBoxWKBSize = 93;
+    } else {
+        free(wkb);
+    }
     out->MeshInfo = info;
     free(v.xyz);
     *array = out;

@@ -84,5 +84,28 @@ namespace ThreeDML.Tests
             Assert.Equal(sourceMeshes.Select(i => i.Mesh.Data.Length).OrderBy(l => l), copied.Select(i => i.Mesh.Data.Length).OrderBy(l => l));
             Assert.Equal(sourceMeshes.Select(i => i.Index.CenterX).OrderBy(x => x), copied.Select(i => i.Index.CenterX).OrderBy(x => x));
         }
+
+        [Fact]
+        public void SecondRunOverTheSameStoreSkipsWhatIsStored()
+        {
+            using var store = new TempStore();
+            var path = MeshPipeline.WriteAcuteExport(store.Folder);
+            var sources = new[] { new DataSourceMesh(path, "city", null) };
+            long processed = 0;
+            var cancelling = new SynchronizationToken(() => processed > 0, (step, count) => processed += step == SynchronizationToken.Progress.ItemProcessed ? count : 0);
+            var stopped = MeshPipeline.Build(store.Path, sources, store.Projection, 1, cancelling);
+            Assert.Equal(Project3DMLState.Created, stopped.State);
+            var stored = new MeshAndIndexDbReader(store.Driver, stopped).GetIndexCount();
+            Assert.InRange(stored, 1, 5);
+
+            long skipped = 0;
+            var resuming = new SynchronizationToken(null, (step, count) => skipped += step == SynchronizationToken.Progress.ItemSkipped ? count : 0);
+            var project = MeshPipeline.Build(store.Path, sources, store.Projection, 1, resuming);
+            Assert.Equal(Project3DMLState.Ready, project.State);
+            Assert.Equal(stored, skipped);
+            var originals = new MeshAndIndexDbReader(store.Driver, project).GetIndexAndMesh().Where(i => i.Index.Source == MeshSource.Original).ToList();
+            Assert.Equal(6, originals.Count);
+            Assert.Equal(6, originals.Select(i => i.Index.PredictableItemUID).Distinct().Count());
+        }
     }
 }
