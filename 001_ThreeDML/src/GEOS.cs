@@ -9,6 +9,19 @@ namespace ThreeDML
     internal class GEOS
     {
         /// <summary>
+        /// Off Windows the GEOS C API is Debian's libgeos_c.so.1, which DllImport("geos") does not
+        /// find under that name.
+        /// </summary>
+        static GEOS()
+        {
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                NativeLibrary.SetDllImportResolver(typeof(GEOS).Assembly,
+                    (name, assembly, path) => name == "geos" ? NativeLibrary.Load("libgeos_c.so.1") : IntPtr.Zero);
+            }
+        }
+
+        /// <summary>
         /// Each thread lazily gets its own GEOS context, because the reentrant _r calls must not
         /// share one context across threads; geometries and prepared geometries are released
         /// through the context of whichever thread finalizes or disposes them.
