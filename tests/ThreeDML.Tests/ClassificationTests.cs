@@ -41,5 +41,50 @@ namespace ThreeDML.Tests
             Assert.InRange(reprojected.MinY, 51.98, 52.0);
             Assert.Throws<NotSupportedException>(() => FeatureLayerParser.Create(System.IO.Path.Combine(store.Folder, "layer.csv")));
         }
+
+        [Fact]
+        public void ClassificationLayerUploadsResumably()
+        {
+            using var store = new TempStore();
+            var project = store.CreateProject();
+            var sources = new[] { new DataSourceClassification("parcels", ClassificationData.WriteParcels(store.Folder), null, 0.5) };
+            new UploadFeatureLayersTo3DML(store.Driver, project, sources, null).Execute();
+            var layer = store.Repository.GetProjectFeatureLayers(project.Id).Single();
+            Assert.Equal("parcels", layer.Name);
+            Assert.Equal(0.5, layer.Tolerance);
+            Assert.Equal("Classification_0", layer.PredictableLayerUID);
+            var reader = new IO.FeatureDbReader(store.Driver);
+            Assert.Equal(2, reader.GetFeatureCount(layer));
+
+            long skipped = 0;
+            var token = new SynchronizationToken(null, (step, count) => skipped += step == SynchronizationToken.Progress.ItemSkipped ? count : 0);
+            new UploadFeatureLayersTo3DML(store.Driver, project, sources, token).Execute();
+            Assert.True(skipped >= 2);
+            Assert.Single(store.Repository.GetProjectFeatureLayers(project.Id));
+            Assert.Equal(new[] { "city", "port" }, reader.GetFeatures(layer).Select(f => f.Attributes["owner"]).OrderBy(o => o));
+        }
+
+        [Fact]
+        public void MeshesAreClassifiedWhileTheyUpload()
+        {
+            using var store = new TempStore();
+            var mesh = MeshPipeline.WriteAcuteExport(store.Folder);
+            var parcels = new[] { new DataSourceClassification("parcels", ClassificationData.WriteParcels(store.Folder), null) };
+            var project = MeshPipeline.Build(store.Path, new[] { new DataSourceMesh(mesh, "city", null) }, store.Projection, 1, classifications: parcels);
+            Assert.Equal(Project3DMLState.Ready, project.State);
+            var layers = store.Repository.GetProjectFeatureLayers(project.Id).ToList();
+            Assert.Equal(new[] { "parcels", "Unclassified" }, layers.Select(l => l.Name).OrderBy(n => n));
+            Assert.Equal(-1, layers.Single(l => l.Name == "Unclassified").Index);
+
+            // Without a parcel over any mesh, nothing is left unclassified.
+            using var apart = new TempStore();
+            var far = ClassificationData.WriteParcels(apart.Folder);
+            var meshApart = MeshPipeline.WriteAcuteExport(apart.Folder);
+            var farParcel = new[] { new DataSourceClassification("parcels", far, null) };
+            Db.DbDriver.SQLite(far).Execute(s => s.Command("DELETE FROM parcels WHERE owner = 'city'").ExecuteNonQuery());
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            MeshPipeline.Build(apart.Path, new[] { new DataSourceMesh(meshApart, "city", null) }, apart.Projection, 1, classifications: farParcel);
+            Assert.Equal(new[] { "parcels" }, apart.Repository.GetProjectFeatureLayers(1).Select(l => l.Name));
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using ThreeDML.Acute;
 using ThreeDML.Db;
+using ThreeDML.FeatureLayer;
 using ThreeDML.Pyramid;
 using UIBase;
 
@@ -57,10 +58,11 @@ namespace ThreeDML.Tests
         }
 
         /// <summary>
-        /// Create3DML.Execute's steps after the licence check for mesh sources: the project, the mesh
-        /// upload with XplBuilder and XplMerger, the mini-trees, the finished project.
+        /// Create3DML.Execute's steps after the licence check for classification and mesh sources: the
+        /// project, the classification layers, the mesh upload with XplBuilder and XplMerger (and the
+        /// unclassified layer when some of a mesh is not classified), the mini-trees, the finished project.
         /// </summary>
-        public static Project3DML Build(string target, IList<DataSourceMesh> sources, Projection projection, int buildAlgorithm, SynchronizationToken token = null, double bestResolution = 0.05)
+        public static Project3DML Build(string target, IList<DataSourceMesh> sources, Projection projection, int buildAlgorithm, SynchronizationToken token = null, double bestResolution = 0.05, IList<DataSourceClassification> classifications = null)
         {
             token ??= new SynchronizationToken();
             var dbDriver = DbDriver.SQLite(target);
@@ -73,6 +75,11 @@ namespace ThreeDML.Tests
                 return project;
             }
 
+            if (classifications != null)
+            {
+                new UploadFeatureLayersTo3DML(dbDriver, project, classifications, token).Execute();
+            }
+
             var writer = new MeshAndIndexDbWriter(dbDriver, project, token);
             var settings = Loader3DSettings.Defaults();
             settings.DuplicateFaces = false;
@@ -80,6 +87,12 @@ namespace ThreeDML.Tests
             using (var merger = new XplMerger(settings))
             {
                 new UploadAcuteTo3DML(dbDriver, builder, merger, project, writer, sources, token) { BuildAlgorithm = buildAlgorithm }.Execute();
+                if (builder.UncategorizedPolygons > 0)
+                {
+                    var unclassified = repository.CreateOrUpdate(new Project3DMLFeatureLayer(project.Id) { Name = "Unclassified", PredictableLayerUID = "Unclassified", Index = -1L });
+                    repository.CreateFeatureLayerTable(new Project3DMLFeatureLayerTableDefinition { FeatureLayer = unclassified, GeometryType = GeometryType.Polygon, Srid = repository.GetOrCreateSRS(project.Projection) });
+                    repository.CreateSpatialIndex(unclassified);
+                }
             }
             if (token.CancelationRequested)
             {
