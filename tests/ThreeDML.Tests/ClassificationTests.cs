@@ -86,5 +86,54 @@ namespace ThreeDML.Tests
             MeshPipeline.Build(apart.Path, new[] { new DataSourceMesh(meshApart, "city", null) }, apart.Projection, 1, classifications: farParcel);
             Assert.Equal(new[] { "parcels" }, apart.Repository.GetProjectFeatureLayers(1).Select(l => l.Name));
         }
+
+        [Fact]
+        public void BimFileIsALayerOfAttributeOnlyFeatures()
+        {
+            using var store = new TempStore();
+            var ifc = System.IO.Path.Combine(store.Folder, "house.ifc");
+            System.IO.File.WriteAllText(ifc, string.Join("\n",
+                "ISO-10303-21;", "DATA;",
+                "#1= IFCCARTESIANPOINT((0.,0.,0.));",
+                "#2= IFCCARTESIANPOINT((12.5,8.,6.));",
+                "#5= IFCSITE('0aaaaaaaaaaaaaaaaaaaaa',#9,'Site',$,$,#20,$,$,.ELEMENT.,(52,30,0,0),(13,24,0,0),34.,$,$);",
+                "#6= IFCWALL('1bbbbbbbbbbbbbbbbbbbbb',#9,'North wall','Brick',$,#21,#30,$);",
+                "#7= IFCRELAGGREGATES('2ccccccccccccccccccccc',#9,$,$,#5,(#6));",
+                "ENDSEC;", "END-ISO-10303-21;"));
+            using (var parser = FeatureLayerParser.Create(ifc, new Projection(4326)))
+            {
+                Assert.IsType<FbxParser>(parser);
+                Assert.Equal(2, parser.GetFeatureCount());
+                Assert.Equal(GeometryType.Point, parser.GetGeometryType());
+                Assert.Equal(new[] { "Name", "Type", "GlobalId", "Description" }, parser.GetAttributes().Select(a => a.Item1));
+                var wall = parser.ToList()[1];
+                Assert.Equal("North wall", wall.Attributes["Name"]);
+                Assert.Equal("IFCWALL", wall.Attributes["Type"]);
+                Assert.Equal("Brick", wall.Attributes["Description"]);
+                Assert.Equal(ifc + "|1", wall.Attributes["ModelPath"]);
+                Assert.Null(wall.WKB);
+                Assert.Equal(new[] { 0.0, 0, 0, 12.5, 8, 6 }, parser.GetBBox());
+                var pivot = parser.GetPivot().Value;
+                Assert.Equal(13.4, pivot.X.Value, 6);
+                Assert.Equal(52.5, pivot.Y.Value, 6);
+                Assert.Equal(34, pivot.Height.Value, 6);
+                Assert.Equal(4326, new Projection(pivot.WKT).GetAuthorityCode());
+            }
+
+            var fbx = System.IO.Path.Combine(store.Folder, "tower.fbx");
+            System.IO.File.WriteAllText(fbx, "; FBX 7.4.0 project file\nObjects:  {\n\tGeometry: 10, \"Geometry::\", \"Mesh\" {\n\t\tVertices: *6 {\n\t\t\ta: -1,0,-2,3,40,2\n\t\t}\n\t}\n\tModel: 20, \"Model::Tower\", \"Mesh\" {\n\t}\n}\n");
+            using (var parser = FeatureLayerParser.Create(fbx))
+            {
+                var tower = parser.Single();
+                Assert.Equal("Tower", tower.Attributes["Name"]);
+                Assert.Equal("20", tower.Attributes["Id"]);
+                Assert.Equal(new[] { -1.0, 0, -2, 3, 40, 2 }, parser.GetBBox());
+                Assert.Null(parser.GetPivot().Value.X);
+            }
+
+            var binary = System.IO.Path.Combine(store.Folder, "binary.fbx");
+            System.IO.File.WriteAllText(binary, "Kaydara FBX Binary  \0");
+            Assert.Contains("binary.fbx", Assert.ThrowsAny<Exception>(() => FeatureLayerParser.Create(binary)).Message);
+        }
     }
 }
