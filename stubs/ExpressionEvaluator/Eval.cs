@@ -12,9 +12,9 @@ namespace ExpressionEvaluator
         /// </summary>
         public object Execute(string expression)
         {
+            // Numbers are read in the invariant culture, the evaluator's default.
             var evaluator = new CodingSeb.ExpressionEvaluator.ExpressionEvaluator
             {
-                CultureInfoForNumberParsing = CultureInfo.InvariantCulture,
                 OptionForceIntegerNumbersEvaluationsAsDoubleByDefault = true,
             };
             return Convert.ToDouble(evaluator.Evaluate(expression), CultureInfo.InvariantCulture);

@@ -486,8 +486,10 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
 
     double mx, mz;
     metres_per_unit(geographic, cz, &mx, &mz);
-    uint8_t *wkb = malloc(93);
-    uint32_t polygon = 3, one = 1, five = 5;
+    /* the footprint: a polygon Z whose corners alternate between the model's lowest and highest
+       absolute height, so that its 3-D envelope holds both */
+    uint8_t *wkb = malloc(133);
+    uint32_t polygon = 1003, one = 1, five = 5;
     wkb[0] = 1;
     memcpy(wkb + 1, &polygon, 4);
     memcpy(wkb + 5, &one, 4);
@@ -496,8 +498,8 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
     for (int i = 0; i < 5; i++) {
         double p[3] = {corners[i][0], 0, corners[i][1]};
         rotate(p, geo->Yaw, 0, 0);
-        double xy[2] = {cx + p[0] / mx, cz + p[2] / mz};
-        memcpy(wkb + 13 + i * 16, xy, 16);
+        double xyz[3] = {cx + p[0] / mx, cz + p[2] / mz, cy + (i % 2 ? info->MaxY : info->MinY)};
+        memcpy(wkb + 13 + i * 24, xyz, 24);
     }
 
     uint32_t uncovered = 0;
@@ -520,7 +522,7 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
     out->UnCategorizedTrianglesCount = uncovered;
     if (count > 0) {
         out->RotatedBoxWKB = wkb;
-        out->RotatedBoxWKBSize = 93;
+        out->RotatedBoxWKBSize = 133;
     } else {
         free(wkb);
     }
