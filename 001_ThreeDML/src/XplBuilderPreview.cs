@@ -70,7 +70,7 @@ namespace ThreeDML
             string pathRoot = System.IO.Path.GetPathRoot(path);
             if (!uncPathCache.ContainsKey(pathRoot))
             {
-                uncPathCache[pathRoot] = UNCHelper.ConvertPathToUNC(pathRoot) + @"\";
+                uncPathCache[pathRoot] = UNCHelper.ConvertPathToUNC(pathRoot).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             }
             // A relative path has an empty root and is returned unchanged, though its cache entry
             // is still filled.

@@ -61,8 +61,9 @@ namespace ThreeDML.Tests
         /// Create3DML.Execute's steps after the licence check for classification and mesh sources: the
         /// project, the classification layers, the mesh upload with XplBuilder and XplMerger (and the
         /// unclassified layer when some of a mesh is not classified), the mini-trees, the finished project.
+        /// A preview build converts meshes with XplBuilderPreview into one tree per source.
         /// </summary>
-        public static Project3DML Build(string target, IList<DataSourceMesh> sources, Projection projection, int buildAlgorithm, SynchronizationToken token = null, double bestResolution = 0.05, IList<DataSourceClassification> classifications = null)
+        public static Project3DML Build(string target, IList<DataSourceMesh> sources, Projection projection, int buildAlgorithm, SynchronizationToken token = null, double bestResolution = 0.05, IList<DataSourceClassification> classifications = null, bool preview = false)
         {
             token ??= new SynchronizationToken();
             var dbDriver = DbDriver.SQLite(target);
@@ -80,14 +81,14 @@ namespace ThreeDML.Tests
                 new UploadFeatureLayersTo3DML(dbDriver, project, classifications, token).Execute();
             }
 
-            var writer = new MeshAndIndexDbWriter(dbDriver, project, token);
+            var writer = new MeshAndIndexDbWriter(dbDriver, project, token) { TransactionPerMesh = !preview };
             var settings = Loader3DSettings.Defaults();
             settings.DuplicateFaces = false;
-            using (var builder = new XplBuilder(settings))
+            using (IXplBuilder builder = preview ? new XplBuilderPreview() : new XplBuilder(settings))
             using (var merger = new XplMerger(settings))
             {
-                new UploadAcuteTo3DML(dbDriver, builder, merger, project, writer, sources, token) { BuildAlgorithm = buildAlgorithm }.Execute();
-                if (builder.UncategorizedPolygons > 0)
+                new UploadAcuteTo3DML(dbDriver, builder, merger, project, writer, sources, token) { BuildAlgorithm = preview ? AcuteBuildAlgorithm.Optimal : buildAlgorithm }.Execute();
+                if (builder is XplBuilder xplBuilder && xplBuilder.UncategorizedPolygons > 0)
                 {
                     var unclassified = repository.CreateOrUpdate(new Project3DMLFeatureLayer(project.Id) { Name = "Unclassified", PredictableLayerUID = "Unclassified", Index = -1L });
                     repository.CreateFeatureLayerTable(new Project3DMLFeatureLayerTableDefinition { FeatureLayer = unclassified, GeometryType = GeometryType.Polygon, Srid = repository.GetOrCreateSRS(project.Projection) });

@@ -107,5 +107,23 @@ namespace ThreeDML.Tests
             Assert.Equal(6, originals.Count);
             Assert.Equal(6, originals.Select(i => i.Index.PredictableItemUID).Distinct().Count());
         }
+
+        [Fact]
+        public void PreviewBuildStoresWhereEachMeshIsAndItsDimensions()
+        {
+            using var store = new TempStore();
+            var path = MeshPipeline.WriteAcuteExport(store.Folder);
+            var project = MeshPipeline.Build(store.Path, new[] { new DataSourceMesh(path, "city", null) }, store.Projection, 1, preview: true);
+            Assert.Equal(Project3DMLState.Ready, project.State);
+
+            var meshes = new MeshAndIndexDbReader(store.Driver, project).GetIndexAndMesh().Where(i => i.Index.Source == MeshSource.Original).ToList();
+            Assert.Equal(6, meshes.Count);
+            var leaf = meshes.Single(m => m.Index.PredictableItemUID == "1");
+            var payload = System.Text.Encoding.UTF8.GetString(leaf.Mesh.Data);
+            Assert.Equal("ML00<mesh><path>" + Path.Combine(store.Folder, "Tile_0", "a.obj") + "</path><dimensions><item0>-30</item0><item1>-30</item1><item2>-30</item2>" +
+                "<item3>30</item3><item4>30</item4><item5>30</item5><item6>500025</item6><item7>10</item7><item8>5760050</item8></dimensions></mesh>", payload);
+            // Resolution = 2 * Radius / MinRange: the leaf's box is a 60 m cube seen from 120 m.
+            Assert.Equal(2 * System.Math.Sqrt(3 * 60 * 60) / 2 / 120, leaf.Index.Resolution, 6);
+        }
     }
 }
