@@ -13,7 +13,7 @@ namespace ThreeDML.Tests
         /// <summary>
         /// A point layer of two trees in UTM 33N, each naming its model, and a cube model beside it.
         /// </summary>
-        private static string WriteTrees(string folder)
+        internal static string WriteTrees(string folder)
         {
             var path = Path.Combine(folder, "trees.sqlite");
             DbDriver.SQLite(path).Execute(session =>
@@ -35,7 +35,7 @@ namespace ThreeDML.Tests
             return path;
         }
 
-        private static DataSourceModels Trees(string path, IAltitudeService altitude = null)
+        internal static DataSourceModels Trees(string path, IAltitudeService altitude = null)
         {
             return new DataSourceModels("trees", path, model: "[model]", altitudeOffset: "[height] / 2", xOffset: "10",
                 scaleX: "4", scaleY: "1", scaleZ: "3", yaw: "[heading]", pitch: "oops(", altitudeService: altitude,
