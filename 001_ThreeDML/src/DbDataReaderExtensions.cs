@@ -12,6 +12,13 @@ namespace ThreeDML
 
             for (int i = 0; i < reader.FieldCount; i++)
             {
+                // The raw PostGIS geometry, which the provider can not read, is left out: queries
+                // return it again as WKB under the same name.
+                if (reader.GetDataTypeName(i).EndsWith("geometry", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
                 string column = reader.GetName(i);
                 object value = reader.GetValue(i);
 

@@ -122,13 +122,15 @@ namespace ThreeDML
             // Start the feature layer extraction
             ExtractFeatureData();
 
+            // The copied rows keep their ids: the sequences move past them before the mini trees
+            // add rows of their own.
+            TargetRepository.ResetSequences(TargetProject);
+
             // After collecting meshes and features rebuild the mini trees.
             RebuildMiniTree();
 
-            // Resolution range and Ready state are written even after a cancellation. Sequences
-            // are reset after all rows are inserted.
+            // Resolution range and Ready state are written even after a cancellation.
             FinalizeProject(TargetRepository, TargetProject);
-            TargetRepository.ResetSequences(TargetProject);
 
             //try to update the project to ready state
             if (!SynchronizationToken.CancelationRequested)

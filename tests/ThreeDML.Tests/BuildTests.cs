@@ -14,9 +14,9 @@ namespace ThreeDML.Tests
         /// <summary>
         /// Execute turns TargetFile into TempTargetFile while it builds: the store ends up here.
         /// </summary>
-        private static string Target(TempStore store) => Path.Combine(store.Folder, "city.elmerio");
+        internal static string Target(TempStore store) => Path.Combine(store.Folder, "city.elmerio");
 
-        private static Create3DML CityBuild(TempStore store, bool models = true)
+        internal static Create3DML CityBuild(TempStore store, bool models = true)
         {
             var create = new Create3DML
             {

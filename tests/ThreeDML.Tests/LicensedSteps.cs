@@ -112,9 +112,9 @@ namespace ThreeDML.Tests
             Call(extract, "InitProgress");
             Call(extract, "ExtractMeshData");
             Call(extract, "ExtractFeatureData");
+            target.ResetSequences(project);
             Call(extract, "RebuildMiniTree");
             Call(typeof(Extract3DML), "FinalizeProject", target, project);
-            target.ResetSequences(project);
             if (!extract.SynchronizationToken.CancelationRequested)
             {
                 project.State = Project3DMLState.Ready;

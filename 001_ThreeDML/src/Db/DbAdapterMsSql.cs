@@ -59,7 +59,8 @@ namespace ThreeDML.Db
     StartMeshIndexId INTEGER NOT NULL,
     State INTEGER NOT NULL,
     CheckSum nvarchar(max) NOT NULL,
-    EngineVersion nvarchar(100) NOT NULL
+    EngineVersion nvarchar(100) NOT NULL,
+    WKTFull nvarchar(max) NULL
 );
 CREATE TABLE ThreeDML_ProjectFeatureLayers(
 	Id INTEGER PRIMARY KEY IDENTITY (1, 1) NOT NULL,
@@ -256,7 +257,7 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
         /// <summary>
         /// Geometry and geography columns are left out so that only attribute columns are returned.
         /// </summary>
-        public override string GetFeatureTableAttributes => "select COLUMN_NAME as name,DATA_TYPE as type from INFORMATION_SCHEMA.COLUMNS where TABLE_SCHEMA = 'dbo' and TABLE_NAME = @TableName and DATA_TYPE <> 'geometry' and DATA_TYPE <> 'geography'";
+        public override string GetFeatureTableAttributes => "select COLUMN_NAME as name,DATA_TYPE as type from INFORMATION_SCHEMA.COLUMNS where TABLE_SCHEMA = 'dbo' and TABLE_NAME = '{0}' and DATA_TYPE <> 'geometry' and DATA_TYPE <> 'geography'";
 
         /// <summary>
         /// Reads the SRID of one arbitrary row, which assumes every row in the table shares the

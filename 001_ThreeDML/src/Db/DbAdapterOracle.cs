@@ -156,7 +156,8 @@ CREATE TABLE ThreeDML_Projects(
     StartMeshIndexId int NOT NULL,
     State int NOT NULL,
     CheckSum NVARCHAR2(2000), -- NOT NULL,
-    EngineVersion NVARCHAR2(100) NOT NULL
+    EngineVersion NVARCHAR2(100) NOT NULL,
+    WKTFull NCLOB NULL
 )
 /
 

@@ -63,7 +63,8 @@ namespace ThreeDML.Db
     StartMeshIndexId INTEGER NOT NULL,
     State INTEGER NOT NULL,
     CheckSum varchar NOT NULL,
-    EngineVersion varchar(100) NOT NULL
+    EngineVersion varchar(100) NOT NULL,
+    WKTFull varchar NULL
 );
 CREATE TABLE ThreeDML_ProjectFeatureLayers(
 	Id Serial PRIMARY KEY NOT NULL,
@@ -140,6 +141,11 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
             }
         }
 
+        // The project's GUID is bound as text; the column is uuid.
+        public override string InstertProjectQuery => base.InstertProjectQuery.Replace("@GUID", "CAST(@GUID AS uuid)");
+
+        public override string UpdateProjectQuery => base.UpdateProjectQuery.Replace("@GUID", "CAST(@GUID AS uuid)");
+
         public override string DropTableQuery
         {
             get { return "Drop Table If Exists {0};"; }
@@ -167,7 +173,7 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
         /// geometries are stored as 2D.
         /// </summary>
         public override string CreateSpatialTable => base.CreateSpatialTable +@";
-                SELECT AddGeometryColumn(lower('{0}'), lower('" + Feature.GEOMETRY_COLUMN +@"'), @Srid, upper(@GeometryType), 2);
+                SELECT AddGeometryColumn(lower('{0}'), lower('" + Feature.GEOMETRY_COLUMN +@"'), CAST(@Srid AS integer), upper(@GeometryType), 2);
                 CREATE TABLE {0}_SpatialIndex (" + Feature.FID_COLUMN +@" serial PRIMARY KEY,
                 MinX double precision,
                 MaxX double precision, 
@@ -181,14 +187,17 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
         /// stay a valid identifier.
         /// </summary>
         public override string CreateSpatialIndex =>
-            "CREATE INDEX {0}_sidx ON {0} USING GIST ( "+ Feature.GEOMETRY_COLUMN +@");\r\n--VACUUM ANALYZE {0}( " + Feature.GEOMETRY_COLUMN +");";
+            "CREATE INDEX {0}_sidx ON {0} USING GIST ( "+ Feature.GEOMETRY_COLUMN +");\r\n--VACUUM ANALYZE {0}( " + Feature.GEOMETRY_COLUMN +");";
 
-        public override string GetFeaturesWithSpatialQuery
-        {
-            // This always throws. Bounding-box queries on this backend must use the GIST index, as
-            // in GetFeatureCountInBBox.
-            get {throw new NotSupportedException();} // because it supports only index on geometry
-        }
+        /// <summary>
+        /// Bounding-box queries on this backend use the GIST index on the geometry, as
+        /// GetFeatureCountInBBox does.
+        /// </summary>
+        public override string GetFeaturesWithSpatialQuery =>
+            "select t.*, ST_AsBinary(t." + Feature.GEOMETRY_COLUMN + ") as " + Feature.GEOMETRY_COLUMN + " from {0} t where t." + Feature.GEOMETRY_COLUMN +
+            " && ST_MakeEnvelope(@MinX, @MinY, @MaxX, @MaxY, (select srid from geometry_columns where f_table_name = lower('{0}')))";
+
+        public override string GetAllFeatures => "select *, ST_AsBinary(" + Feature.GEOMETRY_COLUMN + ") as " + Feature.GEOMETRY_COLUMN + " from {0}";
 
         /// <summary>
         /// {1}..{4} are minX minY maxX maxY and {5} is the SRID, all formatted straight into the
@@ -204,7 +213,7 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
         /// explicitly, so it does not advance its own sequence and lastval() still yields the
         /// feature id. Swapping the two statements would break this.
         /// </summary>
-        public override string InsertSpatialFeature => "insert into {0} (" +Feature.GEOMETRY_COLUMN +@" {1}) values (ST_GeomFromWKB(@"+ Feature.GEOMETRY_COLUMN +@", @Srid) {2});" 
+        public override string InsertSpatialFeature => "insert into {0} (" +Feature.GEOMETRY_COLUMN +@" {1}) values (ST_GeomFromWKB(@"+ Feature.GEOMETRY_COLUMN +@", CAST(@Srid AS integer)) {2});" 
                                                     + "insert into {0}_SpatialIndex ("+Feature.FID_COLUMN+",MinX, MinY, MaxX, MaxY) "
                                                     + "values (lastval(), @MinX,@MinY, @MaxX, @MaxY)" + GetInsertedId;
 
@@ -212,7 +221,7 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
         /// Explicit FIDs bypass the serial sequence, so ResetFeatureTableSequence has to be run
         /// afterwards or later plain inserts will collide.
         /// </summary>
-        public override string InsertSpatialFeatureWithId => "insert into {0} ("+ Feature.FID_COLUMN +@", " + Feature.GEOMETRY_COLUMN+" {1}) values (@"+ Feature.FID_COLUMN+", ST_GeomFromWKB(@" + Feature.GEOMETRY_COLUMN +@", @Srid) {2});"
+        public override string InsertSpatialFeatureWithId => "insert into {0} ("+ Feature.FID_COLUMN +@", " + Feature.GEOMETRY_COLUMN+" {1}) values (@"+ Feature.FID_COLUMN+", ST_GeomFromWKB(@" + Feature.GEOMETRY_COLUMN +@", CAST(@Srid AS integer)) {2});"
                                                              + "insert into {0}_SpatialIndex ("+ Feature.FID_COLUMN +@", MinX, MinY, MaxX, MaxY) "
                                                              + "values (@" + Feature.FID_COLUMN + @", @MinX,@MinY, @MaxX, @MaxY)";
 

@@ -332,7 +332,7 @@ namespace ThreeDML.Db
             using (var conn = Driver.Adapter.OpenConnection(Driver.ConnectionString))
             using (var cmd = Adapter.Command(conn, string.Format(CultureInfo.InvariantCulture, Adapter.GetIndexBySource, Project.TablePrefix)))
             {
-                Adapter.AddParameter(cmd, meshSource, "source");
+                Adapter.AddParameter(cmd, (int)meshSource, "source");
                 return EnumerateIndexes(cmd).ToList();
             }
         }

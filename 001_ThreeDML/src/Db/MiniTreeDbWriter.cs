@@ -129,8 +129,8 @@ namespace ThreeDML.Db
                 }
 
                 // Generated ids are read after the tree rows are cleaned, within the same
-                // transaction, and then removed in a single statement built from their
-                // invariant-culture text.
+                // transaction, and then, when there are any, removed in a single statement built
+                // from their invariant-culture text.
                 var ids = new List<long>();
                 using (DbCommand cmd = session.Command(Adapter.GetMiniTreeGeneratedIds, Project.TablePrefix))
                 {
@@ -143,6 +143,10 @@ namespace ThreeDML.Db
                     }
                 }
 
+                if (ids.Count == 0)
+                {
+                    return;
+                }
                 using (DbCommand cmd = session.Command(Adapter.CleanMiniTreeGeneratedIds, Project.TablePrefix, string.Join(",", ids.Select((i) => i.ToString(CultureInfo.InvariantCulture)))))
                 {
                     cmd.ExecuteNonQuery();

@@ -98,9 +98,9 @@ namespace ThreeDML.Db
             cmd.CommandText = Adapter.GetNextAvaliableSrid;
             genSrid = Adapter.To<int>(cmd.ExecuteScalar());
           }
-          // The same command is reused, so the AuthName and AuthSrid parameters are added a second
-          // time; the create query reads them by name alongside Description and WKT.
+          // The same command is reused with fresh parameters; the create query reads them by name.
           cmd.CommandText = Adapter.CreateSpatialReference;
+          cmd.Parameters.Clear();
           Adapter.AddParameter(cmd, projection.GetAuthorityName(), "AuthName");
           Adapter.AddParameter(cmd, genSrid, "AuthSrid");
           Adapter.AddParameter(cmd, projection.GetDescription(), "Description");
@@ -671,13 +671,13 @@ namespace ThreeDML.Db
           }
         }
 
-        using (DbCommand cmd = session.Command(this.Adapter.GetFeatureTableSrid))
+        using (DbCommand cmd = session.Command(this.Adapter.GetFeatureTableSrid, featureLayer.TableName))
         {
           Adapter.AddParameter(cmd, featureLayer.TableName, "TableName");
           result.Srid = this.Adapter.To<long>(cmd.ExecuteScalar());
         }
 
-        using (DbCommand cmd = session.Command(this.Adapter.GetFeatureTableGeometryType))
+        using (DbCommand cmd = session.Command(this.Adapter.GetFeatureTableGeometryType, featureLayer.TableName))
         {
           Adapter.AddParameter(cmd, featureLayer.TableName, "TableName");
           // The stored geometry type name is parsed ignoring case. An unknown name throws.
