@@ -68,15 +68,19 @@ namespace ThreeDML
             }
 
             string pathRoot = System.IO.Path.GetPathRoot(path);
-            if (!uncPathCache.ContainsKey(pathRoot))
+            // Meshes are converted on several threads at once: the cache is shared by them.
+            lock (uncPathCache)
             {
-                uncPathCache[pathRoot] = UNCHelper.ConvertPathToUNC(pathRoot).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
-            }
-            // A relative path has an empty root and is returned unchanged, though its cache entry
-            // is still filled.
-            if (pathRoot != string.Empty)
-            {
-                return path.Replace(pathRoot, uncPathCache[pathRoot]);
+                if (!uncPathCache.ContainsKey(pathRoot))
+                {
+                    uncPathCache[pathRoot] = UNCHelper.ConvertPathToUNC(pathRoot).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
+                }
+                // A relative path has an empty root and is returned unchanged, though its cache
+                // entry is still filled.
+                if (pathRoot != string.Empty)
+                {
+                    return path.Replace(pathRoot, uncPathCache[pathRoot]);
+                }
             }
             return path;
         }
