@@ -2,7 +2,6 @@ namespace UIBase
 {
     using System;
     using System.Runtime.InteropServices;
-    using System.Runtime.InteropServices.Marshalling;
 
     public static class UNCHelper
     {

@@ -21,16 +21,30 @@ namespace UIBase.Common
             {
                 return IntPtr.Zero;
             }
-            return RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                ? Marshal.StringToHGlobalUni((string)managedObj)
-                : Marshal.StringToCoTaskMemUTF8((string)managedObj);
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                return Marshal.StringToHGlobalUni((string)managedObj);
+            }
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes((string)managedObj + "\0");
+            IntPtr native = Marshal.AllocCoTaskMem(bytes.Length);
+            Marshal.Copy(bytes, 0, native, bytes.Length);
+            return native;
         }
 
         public object MarshalNativeToManaged(IntPtr pNativeData)
         {
-            return RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                ? Marshal.PtrToStringUni(pNativeData)
-                : Marshal.PtrToStringUTF8(pNativeData);
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                return Marshal.PtrToStringUni(pNativeData);
+            }
+            int length = 0;
+            while (Marshal.ReadByte(pNativeData, length) != 0)
+            {
+                length++;
+            }
+            byte[] bytes = new byte[length];
+            Marshal.Copy(pNativeData, bytes, 0, length);
+            return System.Text.Encoding.UTF8.GetString(bytes);
         }
 
         public void CleanUpNativeData(IntPtr pNativeData)
