@@ -15,22 +15,11 @@ namespace ThreeDML.Tests
         /// </summary>
         internal static string WriteTrees(string folder)
         {
-            var path = Path.Combine(folder, "trees.sqlite");
-            DbDriver.SQLite(path).Execute(session =>
-            {
-                foreach (var sql in new[]
-                {
-                    "SELECT InitSpatialMetaData(1)",
-                    "CREATE TABLE trees (id INTEGER PRIMARY KEY, model TEXT, height REAL, heading REAL)",
-                    "SELECT AddGeometryColumn('trees', 'geom', 32633, 'POINT', 'XY')",
-                    "INSERT INTO trees (model, height, heading, geom) VALUES ('cube.obj', 12, 90, GeomFromText('POINT(500100 5760100)', 32633))",
-                    "INSERT INTO trees (model, height, heading, geom) VALUES ('cube.obj', 4, 0, GeomFromText('POINT(500300 5760100)', 32633))",
-                })
-                {
-                    session.Command(sql).ExecuteNonQuery();
-                }
-            });
-            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            var path = ClassificationData.WriteSpatiaLite(Path.Combine(folder, "trees.sqlite"),
+                "CREATE TABLE trees (id INTEGER PRIMARY KEY, model TEXT, height REAL, heading REAL)",
+                "SELECT AddGeometryColumn('trees', 'geom', 32633, 'POINT', 'XY')",
+                "INSERT INTO trees (model, height, heading, geom) VALUES ('cube.obj', 12, 90, GeomFromText('POINT(500100 5760100)', 32633))",
+                "INSERT INTO trees (model, height, heading, geom) VALUES ('cube.obj', 4, 0, GeomFromText('POINT(500300 5760100)', 32633))");
             File.WriteAllLines(Path.Combine(folder, "cube.obj"), new[] { "v -1 0 -2", "v 1 0 -2", "v 1 3 2", "v -1 3 2" });
             return path;
         }
