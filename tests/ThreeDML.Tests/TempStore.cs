@@ -27,14 +27,14 @@ namespace ThreeDML.Tests
             return Repository.CreateOrUpdate(new Project3DML { Name = name, Projection = Projection, WKTFull = Projection.GetFullWKT() });
         }
 
-        public long Scalar(string sql)
-        {
-            return Driver.Execute(session => Convert.ToInt64(session.Command(sql).ExecuteScalar()));
-        }
-
         public bool TableExists(string name)
         {
-            return Scalar("select count(*) from sqlite_master where type='table' and lower(name)=lower('" + name + "')") == 1;
+            return Driver.Execute(session =>
+            {
+                using var command = session.Command("select count(*) from sqlite_master where type='table' and lower(name)=lower(@name)");
+                Driver.Adapter.AddParameter(command, name, "name");
+                return Convert.ToInt64(command.ExecuteScalar()) == 1;
+            });
         }
 
         public void Dispose()
