@@ -8,7 +8,8 @@
  *   centre into the target projection (PROJ from Debian) and returns one model with its box, its
  *   resolution (the side of the footprint square each vertex stands for), and, when it is given
  *   classification entries, its footprint as WKB and the count of its vertices that no
- *   classification polygon covers;
+ *   classification polygon covers; a request with an empty path and no model data (a tree node
+ *   without a model) gets one output without a stream at the (reprojected) centre;
  * - Terra3DMLMergeModels joins the inputs' vertices about the new centre, thinned to the resolution,
  *   and centres the result on its box (newDimensions: offsets to the box in metres, then the centre);
  * - the index tree is kept as nodes and its blob is the (ASCII) XML that Terra3DMLIndexExportXml hands
@@ -430,6 +431,7 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
     Vertices v = {0};
     *array = NULL;
     *size = 0;
+    int hasModel = (geo->ModelData != NULL && geo->ModelDataLength > 0) || (path != NULL && path[0] != 0);
     if (geo->ModelData != NULL && geo->ModelDataLength > 0) {
         read_stream(geo->ModelData, geo->ModelDataLength, &v);
     } else {
@@ -438,7 +440,7 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
             read_model_file(file, &v);
         free(file);
     }
-    if (v.count == 0) {
+    if (v.count == 0 && hasModel) {
         free(v.xyz);
         return TERRA_ERROR_NO_MODEL;
     }
@@ -453,6 +455,18 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
     if (!ok) {
         free(v.xyz);
         return 2;
+    }
+    if (!hasModel) {
+        /* a node without a model: one output without a stream, at its centre, of unknown resolution */
+        Model3DMLOut *out = calloc(1, sizeof(Model3DMLOut));
+        out->MeshInfo = calloc(1, sizeof(MeshInfo3DML));
+        out->MeshInfo->CenterX = cx;
+        out->MeshInfo->CenterY = cy;
+        out->MeshInfo->CenterZ = cz;
+        out->MeshInfo->Resolution = -2;
+        *array = out;
+        *size = 1;
+        return 0;
     }
 
     /* scale and rotate; the footprint is the model's own X/Z box turned with it */

@@ -16,13 +16,18 @@ namespace ThreeDML.Tests
     internal static class MeshPipeline
     {
         /// <summary>
-        /// A LOD-tree export in UTM 33N: an index XML and two tiles, each a root over two leaves, each
-        /// node a cube model (OBJ in the first tile, COLLADA in the second) about its centre.
+        /// A LOD-tree export in UTM 33N: an index XML and tiles (by default two), each a root over its
+        /// leaves (by default two), each node a cube model (OBJ in the first tile, COLLADA in the
+        /// others) about its centre.
         /// </summary>
-        public static string WriteAcuteExport(string folder)
+        public static string WriteAcuteExport(string folder, params int[] leavesPerTile)
         {
+            if (leavesPerTile.Length == 0)
+            {
+                leavesPerTile = new[] { 2, 2 };
+            }
             var tiles = new List<string>();
-            for (int t = 0; t < 2; t++)
+            for (int t = 0; t < leavesPerTile.Length; t++)
             {
                 var tileFolder = Path.Combine(folder, "Tile_" + t);
                 Directory.CreateDirectory(tileFolder);
@@ -33,8 +38,8 @@ namespace ThreeDML.Tests
                     WriteCube(Path.Combine(tileFolder, name + extension), radius / 2);
                     return FormattableString.Invariant($"<Node><Center x=\"{x}\" y=\"{y}\" z=\"10\"/><Radius>{radius}</Radius><MinRange>{radius * 4}</MinRange><ModelPath>{name}{extension}</ModelPath>{children}</Node>");
                 }
-                string tree = Node("root", east + 50, 50, 60, Node("a", east + 25, 50, 30) + Node("b", east + 75, 50, 30));
-                File.WriteAllText(Path.Combine(tileFolder, "Tile_" + t + ".xml"), "<LODTreeExport><NumNodes>3</NumNodes><Tile>" + tree + "</Tile></LODTreeExport>");
+                string tree = Node("root", east + 50, 50, 60, Node("a", east + 25, 50, 30) + (leavesPerTile[t] > 1 ? Node("b", east + 75, 50, 30) : ""));
+                File.WriteAllText(Path.Combine(tileFolder, "Tile_" + t + ".xml"), $"<LODTreeExport><NumNodes>{1 + leavesPerTile[t]}</NumNodes><Tile>" + tree + "</Tile></LODTreeExport>");
                 tiles.Add($"<Tile path=\"Tile_{t}/Tile_{t}.xml\"/>");
             }
             var index = Path.Combine(folder, "LODTreeExport.xml");

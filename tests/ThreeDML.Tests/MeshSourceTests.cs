@@ -59,6 +59,24 @@ namespace ThreeDML.Tests
         }
 
         [Fact]
+        public void TileRootOverOneLeafKeepsItsRowWithoutAModel()
+        {
+            using var store = new TempStore();
+            var path = MeshPipeline.WriteAcuteExport(store.Folder, 1, 2, 1);
+            var project = MeshPipeline.Build(store.Path, new[] { new DataSourceMesh(path, "city", null) }, store.Projection, 1);
+
+            var indexes = new MeshAndIndexDbReader(store.Driver, project).GetIndexAndMesh().Select(i => i.Index).ToList();
+            var originals = indexes.Where(i => i.Source == MeshSource.Original).ToList();
+            Assert.Equal(7, originals.Count);
+            // The roots over one leaf are written without a mesh, at their centres.
+            Assert.Equal(new[] { 500050.0, 500450 }, originals.Where(i => i.MeshId == -1).Select(i => i.CenterX).OrderBy(x => x));
+            Assert.All(originals, i => Assert.Contains(indexes, parent => parent.Id == i.ParentId));
+            Assert.All(originals, i => Assert.NotEqual(-1, i.TreeId));
+            Assert.True(project.BestResolution > 0 && project.WorstResolution >= project.BestResolution);
+            Assert.All(originals.Where(i => i.MeshId != -1), i => Assert.True(i.MinX >= project.MinX && i.MaxX <= project.MaxX && i.MinZ >= project.MinZ && i.MaxZ <= project.MaxZ));
+        }
+
+        [Fact]
         public void BuiltStoreAndXpl3ModelsServeAsMeshSources()
         {
             using var store = new TempStore();
