@@ -2,10 +2,16 @@
  * Stand-in for the native BIM loader ("BimLoader"), which can not be had here. It reads what it can
  * from the file itself:
  * - IFC (STEP text): each product (an entity with a GlobalId and a placement) is a node, named by its
- *   Name; its properties are Type, GlobalId and Description; the box holds every IFCCARTESIANPOINT;
- *   the geolocation is the IFCSITE's reference latitude, longitude and elevation (WGS 84);
- * - ASCII FBX: each "Model:" is a node, with the properties Type and Id; the box holds every
- *   "Vertices:" array; an FBX holds no geolocation. A binary FBX is refused with -50003.
+ *   Name; its properties are Type, GlobalId and Description; its points are the IFCCARTESIANPOINTs
+ *   reached from its representation (not through representation contexts), moved by the locations
+ *   of its local placement and the placements that one is relative to (axes are not turned); the box
+ *   holds every IFCCARTESIANPOINT; the geolocation is the IFCSITE's reference latitude, longitude and
+ *   elevation (WGS 84);
+ * - ASCII FBX: each "Model:" is a node, with the properties Type and Id; its points are the vertices
+ *   of the geometry connected to it ("C: "OO",<geometry>,<model>"); the box holds every "Vertices:"
+ *   array; an FBX holds no geolocation. A binary FBX is refused with -50003.
+ * BimGetNodePoints hands a node's points to the engine stand-in (stubs/terra) for model paths
+ * "<file>|<node>".
  * Strings go back as BSTRs laid out as .NET's runtime frees them. Built by the ThreeDML build with gcc
  * as libBimLoader.so.
  */
@@ -25,6 +31,8 @@
 typedef struct {
     char *name;
     char *properties[MAX_PROPERTIES];
+    double *points;
+    int pointCount, pointCapacity;
 } BimNode;
 
 typedef struct {
@@ -91,6 +99,18 @@ static void add_point(BimLoader *b, const double *p)
     b->hasBox = 1;
 }
 
+static void add_node_point(BimNode *node, double x, double y, double z)
+{
+    if (node->pointCount == node->pointCapacity) {
+        node->pointCapacity = node->pointCapacity ? node->pointCapacity * 2 : 16;
+        node->points = realloc(node->points, (size_t)node->pointCapacity * 3 * sizeof(double));
+    }
+    double *p = node->points + (size_t)node->pointCount++ * 3;
+    p[0] = x;
+    p[1] = y;
+    p[2] = z;
+}
+
 static BimNode *add_node(BimLoader *b, const char *name)
 {
     if (b->count == b->capacity) {
@@ -153,53 +173,163 @@ static int compound_angle(const char *text, double *angle)
     return 1;
 }
 
+typedef struct {
+    long id;
+    char type[64];
+    const char *args; /* from the record's opening parenthesis */
+} StepRecord;
+
+static int compare_records(const void *a, const void *b)
+{
+    long x = ((const StepRecord *)a)->id, y = ((const StepRecord *)b)->id;
+    return (x > y) - (x < y);
+}
+
+/* The record a reference such as "#12" names, or NULL. */
+static const StepRecord *find_record(const StepRecord *sorted, int count, const char *reference)
+{
+    if (reference == NULL || reference[0] != '#')
+        return NULL;
+    StepRecord key = {.id = atol(reference + 1)};
+    return bsearch(&key, sorted, (size_t)count, sizeof key, compare_records);
+}
+
+static void ifc_point(const StepRecord *r, double *p)
+{
+    char *args[1] = {0};
+    p[0] = p[1] = p[2] = 0;
+    if (step_arguments(r->args + 1, args, 1) == 1)
+        sscanf(args[0], "(%lf,%lf,%lf)", &p[0], &p[1], &p[2]);
+    free(args[0]);
+}
+
+/* The n-th argument of a record that is a reference, or NULL. */
+static const StepRecord *referenced(const StepRecord *sorted, int count, const StepRecord *r, int n)
+{
+    char *args[16] = {0};
+    int found = r ? step_arguments(r->args + 1, args, 16) : 0;
+    const StepRecord *result = n < found ? find_record(sorted, count, args[n]) : NULL;
+    for (int i = 0; i < found; i++)
+        free(args[i]);
+    return result;
+}
+
+/* Adds the points reached from a record, each moved by the offset. */
+static void collect_points(const StepRecord *sorted, int count, const StepRecord *r, char *seen, const double *offset, BimNode *node)
+{
+    if (r == NULL || seen[r - sorted])
+        return;
+    seen[r - sorted] = 1;
+    if (strcmp(r->type, "IFCCARTESIANPOINT") == 0) {
+        double p[3];
+        ifc_point(r, p);
+        add_node_point(node, p[0] + offset[0], p[1] + offset[1], p[2] + offset[2]);
+        return;
+    }
+    if (strncmp(r->type, "IFCGEOMETRICREPRESENTATION", 26) == 0)
+        return;
+    for (const char *p = r->args; *p && *p != ';'; p++) {
+        if (*p == '\'') {
+            for (p++; *p && !(*p == '\'' && p[1] != '\''); p++)
+                if (*p == '\'')
+                    p++;
+        } else if (*p == '#') {
+            collect_points(sorted, count, find_record(sorted, count, p), seen, offset, node);
+        }
+    }
+}
+
 static void read_ifc(BimLoader *b, char *text)
 {
+    StepRecord *records = NULL;
+    int count = 0, capacity = 0;
     for (char *record = strchr(text, '#'); record; record = strchr(record + 1, '#')) {
         char *equals = strchr(record, '=');
         char *open = equals ? strchr(equals, '(') : NULL;
         char *end = open ? strchr(open, ';') : NULL;
         if (!open || !end || equals - record > 20)
             continue;
-        char type[64];
+        if (count == capacity) {
+            capacity = capacity ? capacity * 2 : 64;
+            records = realloc(records, (size_t)capacity * sizeof(StepRecord));
+        }
+        StepRecord *r = &records[count++];
         size_t t = 0;
-        for (char *p = equals + 1; p < open && t < sizeof type - 1; p++)
+        for (char *p = equals + 1; p < open && t < sizeof r->type - 1; p++)
             if (!isspace((unsigned char)*p))
-                type[t++] = (char)toupper((unsigned char)*p);
-        type[t] = 0;
+                r->type[t++] = (char)toupper((unsigned char)*p);
+        r->type[t] = 0;
+        r->id = atol(record + 1);
+        r->args = open;
+        record = end;
+    }
+    StepRecord *sorted = malloc((size_t)count * sizeof(StepRecord) + 1);
+    memcpy(sorted, records, (size_t)count * sizeof(StepRecord));
+    qsort(sorted, (size_t)count, sizeof(StepRecord), compare_records);
+    char *seen = malloc((size_t)count + 1);
+
+    for (int i = 0; i < count; i++) {
+        const StepRecord *r = &records[i];
         char *args[16] = {0};
-        int count = step_arguments(open + 1, args, 16);
-        if (strcmp(type, "IFCCARTESIANPOINT") == 0) {
-            double p[3] = {0, 0, 0};
-            sscanf(args[0], "(%lf,%lf,%lf)", &p[0], &p[1], &p[2]);
+        int argc = step_arguments(r->args + 1, args, 16);
+        if (strcmp(r->type, "IFCCARTESIANPOINT") == 0) {
+            double p[3];
+            ifc_point(r, p);
             add_point(b, p);
-        } else if (count >= 7 && strlen(args[0]) == 22 && strncmp(type, "IFCREL", 6) != 0 && args[5][0] == '#') {
-            BimNode *node = add_node(b, strcmp(args[2], "$") == 0 ? type : args[2]);
-            node->properties[0] = strdup(type);
+        } else if (argc >= 7 && strlen(args[0]) == 22 && strncmp(r->type, "IFCREL", 6) != 0 && args[5][0] == '#') {
+            BimNode *node = add_node(b, strcmp(args[2], "$") == 0 ? r->type : args[2]);
+            node->properties[0] = strdup(r->type);
             node->properties[1] = strdup(args[0]);
             node->properties[2] = strdup(strcmp(args[3], "$") == 0 ? "" : args[3]);
-            if (strcmp(type, "IFCSITE") == 0 && count >= 12) {
+            if (strcmp(r->type, "IFCSITE") == 0 && argc >= 12) {
                 b->hasLatitude = compound_angle(args[9], &b->latitude);
                 b->hasLongitude = compound_angle(args[10], &b->longitude);
                 b->hasElevation = sscanf(args[11], "%lf", &b->elevation) == 1;
             }
+            /* IFCLOCALPLACEMENT(relative to, IFCAXIS2PLACEMENT3D(location, ...)) */
+            double offset[3] = {0, 0, 0};
+            int steps = 0;
+            for (const StepRecord *placement = find_record(sorted, count, args[5]);
+                 placement && strcmp(placement->type, "IFCLOCALPLACEMENT") == 0 && steps++ < count;
+                 placement = referenced(sorted, count, placement, 0)) {
+                const StepRecord *location = referenced(sorted, count, referenced(sorted, count, placement, 1), 0);
+                if (location && strcmp(location->type, "IFCCARTESIANPOINT") == 0) {
+                    double p[3];
+                    ifc_point(location, p);
+                    for (int k = 0; k < 3; k++)
+                        offset[k] += p[k];
+                }
+            }
+            memset(seen, 0, (size_t)count);
+            collect_points(sorted, count, find_record(sorted, count, args[6]), seen, offset, node);
         }
-        for (int i = 0; i < count; i++)
-            free(args[i]);
-        record = end;
+        for (int k = 0; k < argc; k++)
+            free(args[k]);
     }
+    free(seen);
+    free(sorted);
+    free(records);
 }
 
 /* ---- ASCII FBX ---- */
 
+typedef struct {
+    long long id;
+    BimNode points; /* only its points are used */
+} FbxGeometry;
+
 static void read_fbx(BimLoader *b, char *text)
 {
+    FbxGeometry *geometries = NULL;
+    int geometryCount = 0;
+    BimNode *current = NULL;
     for (char *line = text; line && *line; line = strchr(line, '\n'), line = line ? line + 1 : NULL) {
         while (*line == ' ' || *line == '\t')
             line++;
+        long long id, child, parent;
         if (strncmp(line, "Model:", 6) == 0) {
-            long long id = 0;
             char name[256] = "", kind[64] = "";
+            current = NULL;
             if (sscanf(line + 6, " %lld, \"Model::%255[^\"]\", \"%63[^\"]\"", &id, name, kind) >= 2) {
                 char number[32];
                 snprintf(number, sizeof number, "%lld", id);
@@ -207,6 +337,17 @@ static void read_fbx(BimLoader *b, char *text)
                 node->properties[0] = strdup(kind);
                 node->properties[1] = strdup(number);
             }
+        } else if (strncmp(line, "Geometry:", 9) == 0 && sscanf(line + 9, " %lld", &id) == 1) {
+            geometries = realloc(geometries, (size_t)(geometryCount + 1) * sizeof(FbxGeometry));
+            memset(&geometries[geometryCount], 0, sizeof(FbxGeometry));
+            geometries[geometryCount].id = id;
+            current = &geometries[geometryCount++].points;
+        } else if (strncmp(line, "C:", 2) == 0 && sscanf(line + 2, " \"OO\" , %lld , %lld", &child, &parent) == 2) {
+            for (int g = 0; g < geometryCount; g++)
+                for (int n = 0; n < b->count && geometries[g].id == child; n++)
+                    if (atoll(b->nodes[n].properties[1]) == parent)
+                        for (int i = 0; i < geometries[g].points.pointCount; i++)
+                            add_node_point(&b->nodes[n], geometries[g].points.points[i * 3], geometries[g].points.points[i * 3 + 1], geometries[g].points.points[i * 3 + 2]);
         } else if (strncmp(line, "Vertices:", 9) == 0) {
             char *p = strstr(line, "a:");
             double point[3];
@@ -222,11 +363,16 @@ static void read_fbx(BimLoader *b, char *text)
                 point[n++] = value;
                 if (n == 3) {
                     add_point(b, point);
+                    if (current)
+                        add_node_point(current, point[0], point[1], point[2]);
                     n = 0;
                 }
             }
         }
     }
+    for (int g = 0; g < geometryCount; g++)
+        free(geometries[g].points.points);
+    free(geometries);
 }
 
 /* ---- entry points ---- */
@@ -263,6 +409,7 @@ void BimDestroyLoader(BimLoader *b)
         free(b->nodes[i].name);
         for (int k = 0; k < MAX_PROPERTIES; k++)
             free(b->nodes[i].properties[k]);
+        free(b->nodes[i].points);
     }
     free(b->nodes);
     free(b);
@@ -300,7 +447,16 @@ uint16_t *BimGetNodeProperty(BimLoader *b, int node, int property)
     return bstr(b->nodes[node].properties[property]);
 }
 
-/* The centre of the file's box: nodes carry no geometry of their own here. */
+/* A node's own points as x,y,z in the file's axes; the count, or -1 for a node that does not exist. */
+int BimGetNodePoints(BimLoader *b, int node, const double **xyz)
+{
+    if (node < 0 || node >= b->count)
+        return -1;
+    *xyz = b->nodes[node].points;
+    return b->nodes[node].pointCount;
+}
+
+/* The centre of the file's box, for every node. */
 void BimGetNodePoint(BimLoader *b, int node, double *point)
 {
     (void)node;

@@ -4,7 +4,9 @@
  * - models are streams of its own format: "TMS1", a uint32 vertex count, then x,y,z doubles in
  *   metres about the model centre, Y up;
  * - Terra3DMLConvert2XPLMulti reads a model from ModelData, or from the file at the path (Wavefront
- *   OBJ "v" lines, COLLADA positions, or its own stream for .xpl3), scales and rotates it, puts the
+ *   OBJ "v" lines, COLLADA positions, or its own stream for .xpl3), or, for a path "<file>|<n>",
+ *   node n's points from an IFC (Z up) or FBX (Y up) file through the BIM loader stand-in
+ *   (stubs/bimloader, linked as libBimLoader.so beside this library), scales and rotates it, puts the
  *   centre into the target projection (PROJ from Debian) and returns one model with its box, its
  *   resolution (the side of the footprint square each vertex stands for), and, when it is given
  *   classification entries, its footprint as WKB and the count of its vertices that no
@@ -253,6 +255,47 @@ static int read_model_file(const char *path, Vertices *v)
     return v->count > 0;
 }
 
+/* The BIM loader stand-in's entry points used here. */
+typedef struct BimLoader BimLoader;
+int BimCreateFbxLoader(const uint16_t *filename, const uint16_t *attribXml, uint32_t flags, BimLoader **handle);
+void BimDestroyLoader(BimLoader *b);
+int BimGetNodePoints(BimLoader *b, int node, const double **xyz);
+
+/* A model path "<file>|<n>" (node n of an IFC or FBX file, as FbxParser names it); 0 when the path is
+   not of that form. A node that does not exist, or a file the loader can not open, gives no vertices. */
+static int read_bim_node(const uint16_t *path, Vertices *v)
+{
+    size_t length = 0, bar = 0;
+    for (; path != NULL && path[length]; length++)
+        if (path[length] == '|')
+            bar = length + 1;
+    if (bar == 0 || bar == length)
+        return 0;
+    char *number = utf16_to_utf8(path + bar), *end;
+    long node = strtol(number, &end, 10);
+    int isNumber = *end == 0;
+    free(number);
+    if (!isNumber)
+        return 0;
+    uint16_t *file = calloc(bar, sizeof(uint16_t));
+    memcpy(file, path, (bar - 1) * sizeof(uint16_t));
+    char *name = utf16_to_utf8(file);
+    int zUp = ends_with(name, ".ifc");
+    BimLoader *loader = NULL;
+    if (BimCreateFbxLoader(file, NULL, 0, &loader) == 0) {
+        const double *xyz = NULL;
+        int count = BimGetNodePoints(loader, (int)node, &xyz);
+        for (int i = 0; i < count; i++) {
+            const double *p = xyz + (size_t)i * 3;
+            add_vertex(v, p[0], zUp ? p[2] : p[1], zUp ? p[1] : p[2]);
+        }
+        BimDestroyLoader(loader);
+    }
+    free(name);
+    free(file);
+    return 1;
+}
+
 /* ---- projections ---- */
 
 /* A WKT whose horizontal part is a geographic coordinate system: coordinates are degrees. */
@@ -434,7 +477,7 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
     int hasModel = (geo->ModelData != NULL && geo->ModelDataLength > 0) || (path != NULL && path[0] != 0);
     if (geo->ModelData != NULL && geo->ModelDataLength > 0) {
         read_stream(geo->ModelData, geo->ModelDataLength, &v);
-    } else {
+    } else if (!read_bim_node(path, &v)) {
         char *file = utf16_to_utf8(path);
         if (file != NULL)
             read_model_file(file, &v);

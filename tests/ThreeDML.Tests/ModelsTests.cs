@@ -131,5 +131,65 @@ namespace ThreeDML.Tests
             Assert.Equal(6.0, footprints[0].Attributes[ModelsParser.MODEL_MINZ]);
             Assert.Equal(15.0, footprints[0].Attributes[ModelsParser.MODEL_MAXZ]);
         }
+
+        [Fact]
+        public void IfcProductsAndFbxModelsArePlacedOnePerNode()
+        {
+            using var store = new TempStore();
+            // A site placed 5 m east, and three products placed from it, each with its own two corners.
+            var products = new[] { ("IFCWALL", 0, 0, "10.,0.5,3."), ("IFCWALL", 20, 0, "0.5,8.,3."), ("IFCSLAB", 0, 20, "6.,4.,0.25") };
+            var ifc = Path.Combine(store.Folder, "house.ifc");
+            File.WriteAllLines(ifc, new[]
+            {
+                "ISO-10303-21;", "DATA;", "#1= IFCGEOMETRICREPRESENTATIONCONTEXT($,'Model',3,1.E-05,#2,$);", "#2= IFCAXIS2PLACEMENT3D(#3,$,$);",
+                "#3= IFCCARTESIANPOINT((0.,0.,0.));", "#4= IFCCARTESIANPOINT((5.,0.,0.));", "#5= IFCAXIS2PLACEMENT3D(#4,$,$);",
+                "#10= IFCSITE('0aaaaaaaaaaaaaaaaaaaaa',$,'Site',$,$,#11,$,$,.ELEMENT.,(52,30,0,0),(13,24,0,0),34.,$,$);", "#11= IFCLOCALPLACEMENT($,#5);",
+            }.Concat(products.SelectMany((p, k) =>
+            {
+                int b = 100 * (k + 1);
+                return new[]
+                {
+                    $"#{b}= {p.Item1}('{k}bbbbbbbbbbbbbbbbbbbbb',$,'Part {k}',$,$,#{b + 1},#{b + 2},$);", $"#{b + 1}= IFCLOCALPLACEMENT(#11,#{b + 3});",
+                    $"#{b + 3}= IFCAXIS2PLACEMENT3D(#{b + 4},$,$);", $"#{b + 4}= IFCCARTESIANPOINT(({p.Item2}.,{p.Item3}.,0.));",
+                    $"#{b + 2}= IFCPRODUCTDEFINITIONSHAPE($,$,(#{b + 5}));", $"#{b + 5}= IFCSHAPEREPRESENTATION(#1,'Body','Brep',(#{b + 6}));",
+                    $"#{b + 6}= IFCPOLYLOOP((#3,#{b + 7}));", $"#{b + 7}= IFCCARTESIANPOINT(({p.Item4}));",
+                };
+            })).Concat(new[] { "ENDSEC;", "END-ISO-10303-21;" }));
+            var fbx = Path.Combine(store.Folder, "tower.fbx");
+            var corners = new[] { "0,0,0,2,4,2", "0,0,0,1,1,1", "5,0,5,9,2,6" };
+            File.WriteAllText(fbx, "; FBX 7.4.0 project file\nObjects:  {\n" +
+                string.Concat(corners.Select((c, k) => $"\tGeometry: 1{k}, \"Geometry::\", \"Mesh\" {{\n\t\tVertices: *6 {{\n\t\t\ta: {c}\n\t\t}}\n\t}}\n\tModel: 2{k}, \"Model::M{k}\", \"Mesh\" {{\n\t}}\n")) +
+                "}\nConnections:  {\n" + string.Concat(corners.Select((c, k) => $"\tC: \"OO\",1{k},2{k}\n")) + "}\n");
+            // A point layer that names an FBX node that exists and one that does not.
+            var nodes = ClassificationData.WriteSpatiaLite(Path.Combine(store.Folder, "nodes.sqlite"),
+                "CREATE TABLE nodes (id INTEGER PRIMARY KEY, model TEXT)", "SELECT AddGeometryColumn('nodes', 'geom', 32633, 'POINT', 'XY')",
+                "INSERT INTO nodes (model, geom) VALUES ('tower.fbx|2', GeomFromText('POINT(500000 5760100)', 32633)), ('tower.fbx|7', GeomFromText('POINT(500000 5760200)', 32633))");
+
+            LayerPivot site;
+            using (var parser = FeatureLayer.FeatureLayerParser.Create(ifc))
+                site = parser.GetPivot().Value;
+            var create = new Create3DML { TargetFile = BuildTests.Target(store), Projection = store.Projection, ProjectName = "bim", BestResolution = 0.1, WorstResolution = 1000 };
+            string Invariant(double? value) => value.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            create.ModelsLayersSources.Add(new DataSourceModels("house", ifc, new Projection(4326), "[ModelPath]", xOffset: Invariant(site.X), yOffset: Invariant(site.Y)));
+            create.ModelsLayersSources.Add(new DataSourceModels("tower", fbx, store.Projection, "[ModelPath]", xOffset: "500000", yOffset: "5760000"));
+            create.ModelsLayersSources.Add(new DataSourceModels("nodes", nodes, store.Projection, "[model]"));
+            var project = LicensedSteps.Create(create);
+
+            var result = DbDriver.SQLite(BuildTests.Target(store));
+            var indexes = new MeshAndIndexDbReader(result, project).GetIndexAndMesh().Select(i => i.Index).ToList();
+            double[][] Sizes(string layer) => indexes.Where(i => i.Source == MeshSource.Original && i.PredictableLayerUID == layer).OrderBy(i => i.PredictableItemUID)
+                .Select(i => new[] { i.MaxX - i.MinX, i.MaxY - i.MinY, i.MaxZ - i.MinZ }.Select(v => System.Math.Round(v, 6)).ToArray()).ToArray();
+            // IFC is Z up: a product's height is its third coordinate. The site has no shape of its own.
+            Assert.Equal(new[] { new[] { 10.0, 3, 0.5 }, new[] { 0.5, 3, 8 }, new[] { 6.0, 0.25, 4 } }, Sizes("Models_0"));
+            var walls = indexes.Where(i => i.PredictableLayerUID == "Models_0").OrderBy(i => i.PredictableItemUID).ToList();
+            Assert.Equal(20, walls[1].MinX - walls[0].MinX, 3);
+            Assert.Equal(new[] { new[] { 2.0, 4, 2 }, new[] { 1.0, 1, 1 }, new[] { 4.0, 2, 1 } }, Sizes("Models_1"));
+            Assert.Equal(new[] { new[] { 4.0, 2, 1 } }, Sizes("Models_2"));
+
+            var layers = new Project3DMLRepository(result).GetProjectFeatureLayers(project.Id).OrderBy(l => l.Name).ToList();
+            Assert.Equal(new[] { 3, 1, 3 }, layers.Select(l => new FeatureDbReader(result).GetFeatures(l).Count(f => f.WKB != null)));
+            Assert.Contains(indexes, i => i.Source == MeshSource.Merged);
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+        }
     }
 }
