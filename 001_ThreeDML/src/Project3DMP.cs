@@ -107,9 +107,9 @@ namespace ThreeDML
                                 IHirarchialMeshParser parser = new _ELMERIOParser();
                                 parser.Init(path, proj, null, 0);
                                 var tmp = parser.GetBBox();
-                                // The ELMERIO parser uses indexes 1 and 4 for the second axis, unlike
-                                // the Acute branch, which uses 2 and 5.
-                                bboxs = new double[2][] { new double[2] { tmp[0], tmp[3] }, new double[2] { tmp[1], tmp[4] } };
+                                // The store's box is {x0, y0, z0, x1, y1, z1} with Y up, so the second
+                                // axis comes from 2 and 5, as in the Acute branch.
+                                bboxs = new double[2][] { new double[2] { tmp[0], tmp[3] }, new double[2] { tmp[2], tmp[5] } };
                                 break;
                             }
 

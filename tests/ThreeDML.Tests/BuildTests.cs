@@ -189,6 +189,19 @@ namespace ThreeDML.Tests
             Assert.Equal(51.99, bbox[1], 2);
             Assert.True(bbox[2] > 15.004 && bbox[2] < 15.005);
             Assert.True(bbox[3] > bbox[1] && bbox[3] < 51.993);
+
+            // A built store's extent is east and north (its up axis is Y), and it joins the export's.
+            var built = MeshPipeline.Build(store.Path, new[] { new DataSourceMesh(mesh, "city", null) }, store.Projection, 1);
+            string Utm(params string[] sources)
+            {
+                File.WriteAllText(file, "<Project3DMP xmlns=\"http://www.skylineglobe.com/schema-elmerio\"><Projection><WKT>" + System.Security.SecurityElement.Escape(utm) +
+                    "</WKT></Projection><Sources>" + string.Concat(sources) + "</Sources></Project3DMP>");
+                return file;
+            }
+            Assert.Equal(new[] { built.MinX, built.MinZ, built.MaxX, built.MaxZ }, new Project3DMP(Utm(Source("Mesh", store.Path))).GetBBox());
+            var export = Acute.MeshHelper.GenerateMeshParser(mesh).GetBBox();
+            Assert.True(export[0] < built.MinX && export[5] > built.MaxZ);
+            Assert.Equal(new[] { export[0], export[2], export[3], export[5] }, new Project3DMP(Utm(Source("Mesh", store.Path), Source("Mesh", mesh))).GetBBox());
         }
     }
 }
