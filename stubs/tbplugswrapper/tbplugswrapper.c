@@ -1,8 +1,8 @@
 /*
  * Stand-in for the native logger and UNC helper ("tbplugswrapper"), which can not be had here.
  * - The logger writes every message, with its severity and the open context, to each open log: the
- *   default file, files opened by name and pipe logs named after a process id. Logs live in $TMPDIR
- *   (or /tmp); messages come as UTF-8.
+ *   default file (open for the process's life), files opened by name and pipe logs named after a
+ *   process id. Logs live in $TMPDIR (or /tmp); messages come as UTF-8.
  * - unc_ToUnc gives the network form of a path on a mounted CIFS/SMB share ("\\server\share\...") or
  *   NFS export ("server:/export/..."), read from the mount table (/proc/self/mounts, or the file that
  *   UNC_MOUNT_TABLE names), and the path itself otherwise. Paths come as UTF-32 (wchar_t).
@@ -83,9 +83,11 @@ static Log *open_log(const char *path, int deleteOnClose)
     return log;
 }
 
+/* The default log is the process's own: it stays open for the process's life, and releasing any
+   handle to it closes and frees nothing. */
 static void close_log(Log *log)
 {
-    if (log == NULL)
+    if (log == NULL || log == defaultLog)
         return;
     pthread_mutex_lock(&lock);
     for (Log **p = &logs; *p; p = &(*p)->next) {
@@ -94,8 +96,6 @@ static void close_log(Log *log)
             break;
         }
     }
-    if (defaultLog == log)
-        defaultLog = NULL;
     pthread_mutex_unlock(&lock);
     fclose(log->file);
     if (log->deleteOnClose)
@@ -159,7 +159,7 @@ void logger_CloseContext(void)
     pthread_mutex_unlock(&lock);
 }
 
-/* The process's default log; every call hands back the same one while it is open. */
+/* The process's default log; every call hands back the same one, open for the process's life. */
 void *logger_CreateDefaultFile(void)
 {
     if (defaultLog == NULL) {

@@ -80,6 +80,26 @@ namespace UIBase.Tests
             Assert.False(File.Exists(pipe));
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void TurnOnDebugLogAndDrop() => new SLPipeLoggerWrapper(0).TurnOnDebugLog();
+
+        [Fact]
+        public void DefaultLogStaysOpenWhenItsHandlesAreReleased()
+        {
+            var repository = LogManager.CreateRepository(Guid.NewGuid().ToString());
+            BasicConfigurator.Configure(repository, new SLLoggerAppender());
+            var log = LogManager.GetLogger(repository.Name, "build");
+            using var registration = SLLoggerWrapper.CreateLoggerInstance();
+            TurnOnDebugLogAndDrop();
+            log.InfoSL("before collection");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            log.InfoSL("after collection");
+            var text = File.ReadAllText(Path.Combine(Path.GetTempPath(), "tbplugswrapper-" + Environment.ProcessId + ".log"));
+            Assert.Contains("before collection", text);
+            Assert.Contains("after collection", text);
+        }
+
         [DllImport("libc")]
         private static extern int setenv(string name, string value, int overwrite);
 
