@@ -24,8 +24,8 @@ static class Program
     {
         var form = new Form { Text = "UIBase example", ClientSize = new Size(480, 360) };
         var ribbon = new RibbonControl { Dock = DockStyle.Top };
-        var panel = new RibbonPanel { Dock = DockStyle.Fill };
-        var bar = new RibbonBar { Width = 200 };
+        var panel = new RibbonPanel();
+        var bar = new RibbonBar { Width = 200, Dock = DockStyle.Left };
         bar.Controls.Add(new ButtonX { Text = "Open", Height = 40 });
         panel.Controls.Add(bar);
         ribbon.Controls.Add(panel);
