@@ -43,14 +43,27 @@ namespace ThreeDML.Tests
             Assert.All(meshes, m => Assert.NotNull(m.Mesh.Data));
         }
 
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int mkfifo(string path, uint mode);
+
         [Fact]
         public void CancelledOrFailingConversionEndsWithoutAnExport()
         {
             using var store = new TempStore();
-            var source = WriteOsgbFolder(store.Folder, 200);
+            var source = WriteOsgbFolder(store.Folder, 3);
             var target = Path.Combine(store.Folder, "converted");
+            // The converter waits to read its metadata from a pipe that nobody writes, so only the
+            // cancellation can end it, however long the monitoring task takes to start.
+            var metadata = Path.Combine(store.Folder, "metadata.fifo");
+            Assert.Equal(0, mkfifo(metadata, 0x180));
             var cancelled = new SynchronizationToken { CancelationRequested = true };
-            new Osgb2Collada(source, Path.Combine(source, "metadata.xml"), target, null, cancelled).Execute();
+            var run = Task.Run(() => new Osgb2Collada(source, metadata, target, null, cancelled).Execute());
+            if (!run.Wait(TimeSpan.FromMinutes(2)))
+            {
+                // Not stopped: the converter is given its metadata and finishes.
+                File.WriteAllText(metadata, "<ModelMetadata/>");
+                run.Wait();
+            }
             Assert.False(File.Exists(Path.Combine(target, "LODTreeExport.xml")));
 
             // The converter can not write under a file.
