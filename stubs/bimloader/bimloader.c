@@ -273,8 +273,8 @@ static void read_ifc(BimLoader *b, char *text)
         char *args[16] = {0};
         int argc = step_arguments(r->args + 1, args, 16);
         if (strcmp(r->type, "IFCCARTESIANPOINT") == 0) {
-            double p[3];
-            ifc_point(r, p);
+            double p[3] = {0, 0, 0};
+            sscanf(args[0], "(%lf,%lf,%lf)", &p[0], &p[1], &p[2]);
             add_point(b, p);
         } else if (argc >= 7 && strlen(args[0]) == 22 && strncmp(r->type, "IFCREL", 6) != 0 && args[5][0] == '#') {
             BimNode *node = add_node(b, strcmp(args[2], "$") == 0 ? r->type : args[2]);
@@ -343,11 +343,15 @@ static void read_fbx(BimLoader *b, char *text)
             geometries[geometryCount].id = id;
             current = &geometries[geometryCount++].points;
         } else if (strncmp(line, "C:", 2) == 0 && sscanf(line + 2, " \"OO\" , %lld , %lld", &child, &parent) == 2) {
-            for (int g = 0; g < geometryCount; g++)
-                for (int n = 0; n < b->count && geometries[g].id == child; n++)
+            for (int g = 0; g < geometryCount; g++) {
+                if (geometries[g].id != child)
+                    continue;
+                const BimNode *from = &geometries[g].points;
+                for (int n = 0; n < b->count; n++)
                     if (atoll(b->nodes[n].properties[1]) == parent)
-                        for (int i = 0; i < geometries[g].points.pointCount; i++)
-                            add_node_point(&b->nodes[n], geometries[g].points.points[i * 3], geometries[g].points.points[i * 3 + 1], geometries[g].points.points[i * 3 + 2]);
+                        for (int i = 0; i < from->pointCount; i++)
+                            add_node_point(&b->nodes[n], from->points[i * 3], from->points[i * 3 + 1], from->points[i * 3 + 2]);
+            }
         } else if (strncmp(line, "Vertices:", 9) == 0) {
             char *p = strstr(line, "a:");
             double point[3];

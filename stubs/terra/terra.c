@@ -474,8 +474,9 @@ uint32_t Terra3DMLConvert2XPLMulti(const uint16_t *path, const ModelGeo3DML *geo
     Vertices v = {0};
     *array = NULL;
     *size = 0;
-    int hasModel = (geo->ModelData != NULL && geo->ModelDataLength > 0) || (path != NULL && path[0] != 0);
-    if (geo->ModelData != NULL && geo->ModelDataLength > 0) {
+    int hasData = geo->ModelData != NULL && geo->ModelDataLength > 0;
+    int hasModel = hasData || (path != NULL && path[0] != 0);
+    if (hasData) {
         read_stream(geo->ModelData, geo->ModelDataLength, &v);
     } else if (!read_bim_node(path, &v)) {
         char *file = utf16_to_utf8(path);

@@ -177,11 +177,12 @@ namespace ThreeDML.Tests
 
             var result = DbDriver.SQLite(BuildTests.Target(store));
             var indexes = new MeshAndIndexDbReader(result, project).GetIndexAndMesh().Select(i => i.Index).ToList();
-            double[][] Sizes(string layer) => indexes.Where(i => i.Source == MeshSource.Original && i.PredictableLayerUID == layer).OrderBy(i => i.PredictableItemUID)
+            List<Index> Originals(string layer) => indexes.Where(i => i.Source == MeshSource.Original && i.PredictableLayerUID == layer).OrderBy(i => i.PredictableItemUID).ToList();
+            double[][] Sizes(string layer) => Originals(layer)
                 .Select(i => new[] { i.MaxX - i.MinX, i.MaxY - i.MinY, i.MaxZ - i.MinZ }.Select(v => System.Math.Round(v, 6)).ToArray()).ToArray();
             // IFC is Z up: a product's height is its third coordinate. The site has no shape of its own.
             Assert.Equal(new[] { new[] { 10.0, 3, 0.5 }, new[] { 0.5, 3, 8 }, new[] { 6.0, 0.25, 4 } }, Sizes("Models_0"));
-            var walls = indexes.Where(i => i.PredictableLayerUID == "Models_0").OrderBy(i => i.PredictableItemUID).ToList();
+            var walls = Originals("Models_0");
             Assert.Equal(20, walls[1].MinX - walls[0].MinX, 3);
             Assert.Equal(new[] { new[] { 2.0, 4, 2 }, new[] { 1.0, 1, 1 }, new[] { 4.0, 2, 1 } }, Sizes("Models_1"));
             Assert.Equal(new[] { new[] { 4.0, 2, 1 } }, Sizes("Models_2"));
