@@ -4,8 +4,9 @@
  * - models are streams of its own format: "TMS1", a uint32 vertex count, then x,y,z doubles in
  *   metres about the model centre, Y up;
  * - Terra3DMLConvert2XPLMulti reads a model from ModelData, or from the file at the path (Wavefront
- *   OBJ "v" lines, COLLADA positions, or its own stream for .xpl3), or, for a path "<file>|<n>",
- *   node n's points from an IFC (Z up) or FBX (Y up) file through the BIM loader stand-in
+ *   OBJ "v" lines, COLLADA positions (a Z_UP file's Z is the height and its Y north, as in IFC), or
+ *   its own stream for .xpl3), or, for a path "<file>|<n>", node n's points from an IFC (Z up) or
+ *   FBX (Y up) file through the BIM loader stand-in
  *   (stubs/bimloader, linked as libBimLoader.so beside this library), scales and rotates it, puts the
  *   centre into the target projection (PROJ from Debian) and returns one model with its box, its
  *   resolution (the side of the footprint square each vertex stands for), and, when it is given
@@ -192,7 +193,7 @@ found:
         c[n++] = value;
         if (n == 3) {
             if (z_up)
-                add_vertex(v, c[0], c[2], -c[1]);
+                add_vertex(v, c[0], c[2], c[1]);
             else
                 add_vertex(v, c[0], c[1], c[2]);
             n = 0;

@@ -160,10 +160,14 @@ namespace ThreeDML.Tests
             File.WriteAllText(fbx, "; FBX 7.4.0 project file\nObjects:  {\n" +
                 string.Concat(corners.Select((c, k) => $"\tGeometry: 1{k}, \"Geometry::\", \"Mesh\" {{\n\t\tVertices: *6 {{\n\t\t\ta: {c}\n\t\t}}\n\t}}\n\tModel: 2{k}, \"Model::M{k}\", \"Mesh\" {{\n\t}}\n")) +
                 "}\nConnections:  {\n" + string.Concat(corners.Select((c, k) => $"\tC: \"OO\",1{k},2{k}\n")) + "}\n");
-            // A point layer that names an FBX node that exists and one that does not.
+            // A Z up COLLADA shed, 4 m east, 10 m north and 3 m high from its origin.
+            File.WriteAllText(Path.Combine(store.Folder, "shed.dae"), "<COLLADA><asset><up_axis>Z_UP</up_axis></asset><library_geometries><geometry><mesh><source id=\"shed-positions\">" +
+                "<float_array id=\"shed-positions-array\" count=\"6\">0 0 0 4 10 3</float_array></source></mesh></geometry></library_geometries></COLLADA>");
+            // A point layer that names an FBX node that exists, one that does not, and the shed.
             var nodes = ClassificationData.WriteSpatiaLite(Path.Combine(store.Folder, "nodes.sqlite"),
                 "CREATE TABLE nodes (id INTEGER PRIMARY KEY, model TEXT)", "SELECT AddGeometryColumn('nodes', 'geom', 32633, 'POINT', 'XY')",
-                "INSERT INTO nodes (model, geom) VALUES ('tower.fbx|2', GeomFromText('POINT(500000 5760100)', 32633)), ('tower.fbx|7', GeomFromText('POINT(500000 5760200)', 32633))");
+                "INSERT INTO nodes (model, geom) VALUES ('tower.fbx|2', GeomFromText('POINT(500000 5760100)', 32633)), ('tower.fbx|7', GeomFromText('POINT(500000 5760200)', 32633)), " +
+                "('shed.dae', GeomFromText('POINT(500000 5760300)', 32633))");
 
             LayerPivot site;
             using (var parser = FeatureLayer.FeatureLayerParser.Create(ifc))
@@ -185,10 +189,14 @@ namespace ThreeDML.Tests
             var walls = Originals("Models_0");
             Assert.Equal(20, walls[1].MinX - walls[0].MinX, 3);
             Assert.Equal(new[] { new[] { 2.0, 4, 2 }, new[] { 1.0, 1, 1 }, new[] { 4.0, 2, 1 } }, Sizes("Models_1"));
-            Assert.Equal(new[] { new[] { 4.0, 2, 1 } }, Sizes("Models_2"));
+            Assert.Equal(new[] { new[] { 4.0, 2, 1 }, new[] { 4.0, 3, 10 } }, Sizes("Models_2"));
 
             var layers = new Project3DMLRepository(result).GetProjectFeatureLayers(project.Id).OrderBy(l => l.Name).ToList();
-            Assert.Equal(new[] { 3, 1, 3 }, layers.Select(l => new FeatureDbReader(result).GetFeatures(l).Count(f => f.WKB != null)));
+            Assert.Equal(new[] { 3, 2, 3 }, layers.Select(l => new FeatureDbReader(result).GetFeatures(l).Count(f => f.WKB != null)));
+            // The shed reaches north of its point, in its index row and its footprint.
+            var shed = Originals("Models_2")[1];
+            var footprint = new FeatureDbReader(result).GetFeatures(layers[1]).Single(f => f.MinY > 5760200);
+            Assert.Equal(new[] { 5760300.0, 5760310, 5760300, 5760310 }, new[] { shed.MinZ, shed.MaxZ, footprint.MinY, footprint.MaxY }.Select(v => System.Math.Round(v, 6)));
             Assert.Contains(indexes, i => i.Source == MeshSource.Merged);
             System.Data.SQLite.SQLiteConnection.ClearAllPools();
         }
