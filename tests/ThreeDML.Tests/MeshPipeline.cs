@@ -56,10 +56,19 @@ namespace ThreeDML.Tests
             }
             else
             {
-                // Z up, as COLLADA files often are: the height is the file's Z, and its Y is north.
-                var values = string.Join(" ", corners.SelectMany(c => new[] { c[0], c[2], c[1] }).Select(v => v.ToString(CultureInfo.InvariantCulture)));
-                File.WriteAllText(path, "<COLLADA><asset><up_axis>Z_UP</up_axis></asset><library_geometries><geometry><mesh><source id=\"cube-positions\"><float_array id=\"cube-positions-array\" count=\"24\">" + values + "</float_array></source></mesh></geometry></library_geometries></COLLADA>");
+                WriteZUpCollada(path, corners.SelectMany(c => new[] { c[0], c[2], c[1] }).ToArray());
             }
+        }
+
+        /// <summary>
+        /// A COLLADA model that is Z up, as COLLADA files often are: the height is the file's Z, and its
+        /// Y is north. The positions are x, y, z triples in the file's axes.
+        /// </summary>
+        internal static void WriteZUpCollada(string path, params double[] positions)
+        {
+            var values = string.Join(" ", positions.Select(v => v.ToString(CultureInfo.InvariantCulture)));
+            File.WriteAllText(path, "<COLLADA><asset><up_axis>Z_UP</up_axis></asset><library_geometries><geometry><mesh><source id=\"model-positions\"><float_array id=\"model-positions-array\" count=\"" +
+                positions.Length + "\">" + values + "</float_array></source></mesh></geometry></library_geometries></COLLADA>");
         }
 
         /// <summary>

@@ -161,8 +161,7 @@ namespace ThreeDML.Tests
                 string.Concat(corners.Select((c, k) => $"\tGeometry: 1{k}, \"Geometry::\", \"Mesh\" {{\n\t\tVertices: *6 {{\n\t\t\ta: {c}\n\t\t}}\n\t}}\n\tModel: 2{k}, \"Model::M{k}\", \"Mesh\" {{\n\t}}\n")) +
                 "}\nConnections:  {\n" + string.Concat(corners.Select((c, k) => $"\tC: \"OO\",1{k},2{k}\n")) + "}\n");
             // A Z up COLLADA shed, 4 m east, 10 m north and 3 m high from its origin.
-            File.WriteAllText(Path.Combine(store.Folder, "shed.dae"), "<COLLADA><asset><up_axis>Z_UP</up_axis></asset><library_geometries><geometry><mesh><source id=\"shed-positions\">" +
-                "<float_array id=\"shed-positions-array\" count=\"6\">0 0 0 4 10 3</float_array></source></mesh></geometry></library_geometries></COLLADA>");
+            MeshPipeline.WriteZUpCollada(Path.Combine(store.Folder, "shed.dae"), 0, 0, 0, 4, 10, 3);
             // A point layer that names an FBX node that exists, one that does not, and the shed.
             var nodes = ClassificationData.WriteSpatiaLite(Path.Combine(store.Folder, "nodes.sqlite"),
                 "CREATE TABLE nodes (id INTEGER PRIMARY KEY, model TEXT)", "SELECT AddGeometryColumn('nodes', 'geom', 32633, 'POINT', 'XY')",
