@@ -186,7 +186,7 @@ namespace ThreeDML
                 }
                 catch (Exception ex)
                 {
-                    _log.Error(Properties.Strings.Cache3DML_CopyFromCacheTry1Error1 + " (" + TargetFile + ") " + Properties.Strings.Cache3DML_CopyFromCacheTry1Error1 + " (" + originalTargetFile + ")", ex);
+                    _log.Error(Properties.Strings.Cache3DML_CopyFromCacheTry1Error1 + " (" + TargetFile + ") " + Properties.Strings.Cache3DML_CopyFromCacheTry1Error2 + " (" + originalTargetFile + ")", ex);
 
                     Thread.Sleep(500);
                     _log.Error(Properties.Strings.Cache3DML_CopyFromCacheRetry);
@@ -197,6 +197,8 @@ namespace ThreeDML
                     catch (Exception ex1)
                     {
                         _log.Error(Properties.Strings.Cache3DML_CopyFromCacheTry2Error, ex1);
+                        // The cache file is then the only finished output: it is kept.
+                        return project;
                     }
                 }
 
