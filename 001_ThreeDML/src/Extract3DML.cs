@@ -88,8 +88,9 @@ namespace ThreeDML
                 throw new Exception(Properties.Strings.InvalidProject);
 
             // The target starts as a clone of the source, so it keeps every project setting except
-            // the bounds, engine tag, checksum and later state changes made below.
+            // the bounds, engine tag, checksum and state, which stays Created until the copy is done.
             this.TargetProject = this.SourceProject.Clone();
+            this.TargetProject.State = Project3DMLState.Created;
 
             // Refine query area according to the target project
             var targetProjectExtractionArea = this.ExtractionArea.ToBox3D();
@@ -129,8 +130,9 @@ namespace ThreeDML
             // After collecting meshes and features rebuild the mini trees.
             RebuildMiniTree();
 
-            // Resolution range and Ready state are written even after a cancellation.
-            FinalizeProject(TargetRepository, TargetProject);
+            // Resolution range and Ready state are written only when the run was not cancelled.
+            if (!SynchronizationToken.CancelationRequested)
+                FinalizeProject(TargetRepository, TargetProject);
 
             //try to update the project to ready state
             if (!SynchronizationToken.CancelationRequested)

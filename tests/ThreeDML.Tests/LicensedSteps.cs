@@ -97,6 +97,7 @@ namespace ThreeDML.Tests
                 throw new Exception(Properties.Strings.InvalidProject);
 
             var project = sourceProject.Clone();
+            project.State = Project3DMLState.Created;
             Set(extract, "TargetProject", project);
             var area = Get<Box2D>(extract, "ExtractionArea").ToBox3D();
             project.MaxX = Math.Min(project.MaxX, area.MaxX);
@@ -114,7 +115,8 @@ namespace ThreeDML.Tests
             Call(extract, "ExtractFeatureData");
             target.ResetSequences(project);
             Call(extract, "RebuildMiniTree");
-            Call(typeof(Extract3DML), "FinalizeProject", target, project);
+            if (!extract.SynchronizationToken.CancelationRequested)
+                Call(typeof(Extract3DML), "FinalizeProject", target, project);
             if (!extract.SynchronizationToken.CancelationRequested)
             {
                 project.State = Project3DMLState.Ready;
