@@ -27,13 +27,14 @@ namespace ThreeDML.Tests
             var local = repository.GetOrCreateSRS(new Projection(10, 50));
             Assert.NotEqual(srid, local);
             var layer = repository.CreateOrUpdate(new Project3DMLFeatureLayer(project.Id) { Name = "parcels" });
-            var attributes = new List<Tuple<string, Type>> { Tuple.Create("owner", typeof(string)), Tuple.Create("height", typeof(double)) };
+            var attributes = new List<Tuple<string, Type>> { Tuple.Create("owner", typeof(string)), Tuple.Create("height", typeof(double)), Tuple.Create("cadastre", typeof(long)) };
             repository.CreateFeatureLayerTable(new Project3DMLFeatureLayerTableDefinition { FeatureLayer = layer, Attributes = attributes, GeometryType = GeometryType.Polygon, Srid = srid });
             Feature Parcel(long fid, double x, string owner)
             {
                 var feature = new Feature { FID = fid, WKB = Feature.WKBFromWkt(FormattableString.Invariant($"POLYGON (({x} 0, {x + 10} 0, {x + 10} 10, {x} 10, {x} 0))")), MinX = x, MaxX = x + 10, MaxY = 10 };
                 feature.Attributes["owner"] = owner;
                 feature.Attributes["height"] = 3.5;
+                feature.Attributes["cadastre"] = 5000000000L + fid;
                 return feature;
             }
             new FeatureDbWriter(db.Driver, layer).UploadFeatures(new[] { Parcel(0, 0, "a"), Parcel(1, 100, "b") }, attributes, srid);
@@ -44,7 +45,9 @@ namespace ThreeDML.Tests
             Assert.Equal(1, reader.GetFeatureCount(layer, srid, new Box2D { MinX = -5, MaxX = 5, MinY = -5, MaxY = 5 }));
             var definition = repository.GetProjectFeatureLayerTableDefinition(layer);
             Assert.Equal(GeometryType.Polygon, definition.GeometryType);
-            Assert.Equal(new[] { "owner", "height" }, definition.Attributes.Select(a => a.Item1));
+            Assert.Equal(new[] { "owner", "height", "cadastre" }, definition.Attributes.Select(a => a.Item1));
+            Assert.Equal(typeof(long), definition.Attributes[2].Item2);
+            Assert.Equal(5000000001L, reader.GetFeatures(layer, new Box2D { MinX = 95, MaxX = 120, MinY = -5, MaxY = 5 }).Single().Attributes["cadastre"]);
             Assert.Equal(2, new ResumeStateDbReader(db.Driver).GetResumeState(layer).Count);
 
             var writer = new MeshAndIndexDbWriter(db.Driver, project);

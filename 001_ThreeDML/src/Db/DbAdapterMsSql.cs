@@ -16,9 +16,8 @@ namespace ThreeDML.Db
     {
         public DbAdapterMsSql()
         {
-            // Both long and int map to the 32-bit "int" column type, so a long value outside the
-            // int range cannot be stored in such a column.
-            Type2DbType[typeof(long)] = "int";
+            // long maps to the 64-bit "bigint" column type and int to the 32-bit "int".
+            Type2DbType[typeof(long)] = "bigint";
             Type2DbType[typeof(int)] = "int";
             Type2DbType[typeof(double)] = "float";
             Type2DbType[typeof(string)] = "nvarchar(Max)";

@@ -15,9 +15,8 @@ namespace ThreeDML.Db
     {
         public DbAdapterPostrgeSql()
         {
-            // long maps to 32-bit "integer", so a long value above int.MaxValue will not fit in a
-            // column created from this map.
-            Type2DbType[typeof(long)] = "integer";
+            // long maps to 64-bit "bigint" and int to 32-bit "integer".
+            Type2DbType[typeof(long)] = "bigint";
             Type2DbType[typeof(int)] = "integer";
             Type2DbType[typeof(double)] = "double precision";
             Type2DbType[typeof(string)] = "varchar";
