@@ -61,6 +61,10 @@ namespace ThreeDML.Tests
             Assert.Equal(1, resume.GetMaxSequentialId());
             Assert.NotEqual(-1, resume.GetCompletedId("1"));
 
+            // A feature without an id is numbered by the store and keeps its length too.
+            new FeatureDbWriter(store.Driver, layer).UploadFeatures(new[] { Square(-1, 200, 200, "c") }, attributes, srid);
+            Assert.Equal(40, reader.GetFeatures(layer, new Box2D { MinX = 195, MinY = 195, MaxX = 220, MaxY = 220 }).Single().GeomLen);
+
             store.Repository.Delete(layer);
             Assert.Empty(store.Repository.GetProjectFeatureLayers(project.Id));
             Assert.False(store.TableExists(layer.TableName));
