@@ -178,6 +178,9 @@ namespace ThreeDML
                         inputs.Add(gp);
                         g = gp;
                     }
+                    // The type is read again after the coercion, so the part check below sees it.
+                    gType = g.GetGeometryType();
+                    geomTypeName = gType.ToString().ToLowerInvariant();
 
                     // For multi types, area and length are computed on the first part only, while
                     // the stored WKB keeps every part.
@@ -523,10 +526,10 @@ namespace ThreeDML
                     float second;
                     int timezone;
                     source.GetFieldAsDateTime(i, out year, out month, out day, out hour, out minute, out second, out timezone);
-                    // An all-zero date means no date and maps to DateTime.MinValue instead of
-                    // throwing in the DateTime constructor.
-                    if (year == 0 && month == 0 && day == 0 && hour == 0 && minute == 0 && second == 0)
-                        return DateTime.MinValue;
+                    // An all-zero date means no date: a time-only value maps to that time of day on
+                    // DateTime.MinValue instead of throwing in the DateTime constructor.
+                    if (year == 0 && month == 0 && day == 0)
+                        return DateTime.MinValue.Add(new TimeSpan(0, hour, minute, (int)second, ((int)(second * 1000.0f)) % 1000));
                     else
                         return new DateTime(year, month, day, hour, minute, (int)second, ((int)(second * 1000.0f)) % 1000);
 

@@ -40,6 +40,17 @@ namespace ThreeDML.Tests
             Assert.InRange(reprojected.MinX, 14.99, 15.01);
             Assert.InRange(reprojected.MinY, 51.98, 52.0);
             Assert.Throws<NotSupportedException>(() => FeatureLayerParser.Create(System.IO.Path.Combine(store.Folder, "layer.csv")));
+
+            // A multipolygon in a layer of single-part type is measured as the polygon it is made,
+            // and a time-only field gives that time of day.
+            var lots = ClassificationData.WriteSpatiaLite(System.IO.Path.Combine(store.Folder, "lots.sqlite"),
+                "CREATE TABLE lots (id INTEGER PRIMARY KEY, opens TIME)",
+                "SELECT AddGeometryColumn('lots', 'geom', 32633, 'GEOMETRY', 'XY')",
+                "INSERT INTO lots (opens, geom) VALUES ('08:30:00', GeomFromText('MULTIPOLYGON(((500000 5760030, 500050 5760030, 500050 5760070, 500000 5760070, 500000 5760030)))', 32633))");
+            using var lotsParser = FeatureLayerParser.Create(lots);
+            var lot = lotsParser.Single();
+            Assert.Equal(2000, lot.GeomArea, 6);
+            Assert.Equal(new TimeSpan(8, 30, 0), ((DateTime)lot.Attributes["opens"]).TimeOfDay);
         }
 
         [Fact]
