@@ -50,6 +50,19 @@ namespace ThreeDML.Tests
             Assert.Equal("1", first.PredictableItemUID);
             Assert.Equal(12.0, first.Classification.Single().Features.Single().Attributes["height"]);
             Assert.Equal(0.3048, LengthUnitsCoefficients.Coefficients[AltitudeUnitTypeCode.Feet]);
+
+            // Plain numbers are read the same way whatever the process's culture.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using var german = new ModelsParser(new DataSourceModels("trees", path, model: "[model]", scaleX: "1.5"));
+                Assert.Equal(1.5, german.GetIndexEnumerator().First().ScaleX);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         public class Globe

@@ -175,11 +175,16 @@ namespace ThreeDML.Models
             if (!IsPathRooted(modelPath))
             {
                 string modelPathDirectory = System.IO.Path.GetDirectoryName(Source.Path);
-                char lastChar = modelPathDirectory[modelPathDirectory.Length - 1];
+                // A bare file name has no directory, and the model path then stays as it is.
+                char lastChar = modelPathDirectory.Length > 0 ? modelPathDirectory[modelPathDirectory.Length - 1] : System.IO.Path.DirectorySeparatorChar;
 
                 if (lastChar != System.IO.Path.DirectorySeparatorChar && lastChar != System.IO.Path.AltDirectorySeparatorChar && lastChar != System.IO.Path.VolumeSeparatorChar)
                 {
                     modelPath = (modelPathDirectory + System.IO.Path.DirectorySeparatorChar + modelPath);
+                }
+                else
+                {
+                    modelPath = modelPathDirectory + modelPath;
                 }
             }
 
@@ -189,7 +194,7 @@ namespace ThreeDML.Models
             // An expression that fails is logged and becomes 0.
             foreach (string calculatedAttribute in CalculatedAttributeNames.Skip(1)) //skip model path
             {
-                if (double.TryParse((string)feature.Attributes[calculatedAttribute], out double result))
+                if (double.TryParse((string)feature.Attributes[calculatedAttribute], NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                 {
                     feature.Attributes[calculatedAttribute] = result;
                 }
