@@ -42,7 +42,7 @@ namespace ThreeDML
                 logger.Warn(string.Format(CultureInfo.CurrentCulture, Properties.Strings.XplBuilderPreview_FileNotFound, meshPath));
             }
 
-            string payload = string.Format(CultureInfo.InvariantCulture, "<mesh><path>{0}</path><dimensions>{1}</dimensions></mesh>", meshPath, String.Join(string.Empty, dimentions.Select((d, i) => String.Format(CultureInfo.InvariantCulture, "<item{0}>{1}</item{0}>", i, d))));
+            string payload = string.Format(CultureInfo.InvariantCulture, "<mesh><path>{0}</path><dimensions>{1}</dimensions></mesh>", System.Security.SecurityElement.Escape(meshPath), String.Join(string.Empty, dimentions.Select((d, i) => String.Format(CultureInfo.InvariantCulture, "<item{0}>{1}</item{0}>", i, d))));
             var result = new IndexAndMesh { Index = index, Mesh = new Mesh() };
             // Resolution is derived from the node size; for example a coefficient of 1, radius 50
             // and MinRange 25 give 4.

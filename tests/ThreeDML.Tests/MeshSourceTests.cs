@@ -130,7 +130,8 @@ namespace ThreeDML.Tests
         public void PreviewBuildStoresWhereEachMeshIsAndItsDimensions()
         {
             using var store = new TempStore();
-            var path = MeshPipeline.WriteAcuteExport(store.Folder);
+            // The folder's name holds a character that XML escapes.
+            var path = MeshPipeline.WriteAcuteExport(Directory.CreateDirectory(Path.Combine(store.Folder, "R&D")).FullName);
             var project = MeshPipeline.Build(store.Path, new[] { new DataSourceMesh(path, "city", null) }, store.Projection, 1, preview: true);
             Assert.Equal(Project3DMLState.Ready, project.State);
 
@@ -138,8 +139,9 @@ namespace ThreeDML.Tests
             Assert.Equal(6, meshes.Count);
             var leaf = meshes.Single(m => m.Index.PredictableItemUID == "1");
             var payload = System.Text.Encoding.UTF8.GetString(leaf.Mesh.Data);
-            Assert.Equal("ML00<mesh><path>" + Path.Combine(store.Folder, "Tile_0", "a.obj") + "</path><dimensions><item0>-30</item0><item1>-30</item1><item2>-30</item2>" +
+            Assert.Equal("ML00<mesh><path>" + Path.Combine(store.Folder, "R&amp;D", "Tile_0", "a.obj") + "</path><dimensions><item0>-30</item0><item1>-30</item1><item2>-30</item2>" +
                 "<item3>30</item3><item4>30</item4><item5>30</item5><item6>500025</item6><item7>10</item7><item8>5760050</item8></dimensions></mesh>", payload);
+            Assert.Equal(Path.Combine(store.Folder, "R&D", "Tile_0", "a.obj"), System.Xml.Linq.XElement.Parse(payload.Substring(4)).Element("path").Value);
             // Resolution = 2 * Radius / MinRange: the leaf's box is a 60 m cube seen from 120 m.
             Assert.Equal(2 * System.Math.Sqrt(3 * 60 * 60) / 2 / 120, leaf.Index.Resolution, 6);
         }
