@@ -133,14 +133,19 @@ namespace ThreeDML.Tests
 
             var fbx = System.IO.Path.Combine(store.Folder, "tower.fbx");
             System.IO.File.WriteAllText(fbx, "; FBX 7.4.0 project file\nObjects:  {\n\tGeometry: 10, \"Geometry::\", \"Mesh\" {\n\t\tVertices: *6 {\n\t\t\ta: -1,0,-2,3,40,2\n\t\t}\n\t}\n\tModel: 20, \"Model::Tower\", \"Mesh\" {\n\t}\n}\n");
-            using (var parser = FeatureLayerParser.Create(fbx))
+            var towerParser = FeatureLayerParser.Create(fbx);
+            using (var parser = towerParser)
             {
                 var tower = parser.Single();
                 Assert.Equal("Tower", tower.Attributes["Name"]);
                 Assert.Equal("20", tower.Attributes["Id"]);
                 Assert.Equal(new[] { -1.0, 0, -2, 3, 40, 2 }, parser.GetBBox());
                 Assert.Null(parser.GetPivot().Value.X);
+                // Another file's location is read from that file.
+                Assert.Equal(13.4, parser.GetPivot(ifc).Value.X.Value, 6);
             }
+            // A disposed parser has let go of its loader.
+            Assert.True(((System.Runtime.InteropServices.SafeHandle)typeof(FbxParser).GetField("Handle", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(towerParser)).IsClosed);
 
             var binary = System.IO.Path.Combine(store.Folder, "binary.fbx");
             System.IO.File.WriteAllText(binary, "Kaydara FBX Binary  \0");

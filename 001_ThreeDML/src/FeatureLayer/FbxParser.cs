@@ -147,9 +147,16 @@ namespace ThreeDML.FeatureLayer
             return GeometryType.Point;
         }
 
+        /// <summary>
+        /// Takes the handle out of the shared list and releases the native loader.
+        /// </summary>
         public void Dispose()
         {
-
+            lock (openBimHandles)
+            {
+                openBimHandles.Remove(Handle);
+            }
+            Handle.Dispose();
         }
 
         public double Buffer { get; set; }
@@ -219,23 +226,26 @@ namespace ThreeDML.FeatureLayer
         public double[] GetBBox()
         {
             Box3D box;
-            // The static cache is read and written without a lock.
-            if (!bimBBoxes.ContainsKey(Path))
+            // The static cache is shared by every parser, so it is read and written under its lock.
+            lock (bimBBoxes)
             {
-                double[] Min = new double[3];
-                double[] Max = new double[3];
-                NativeMethods.BimGetApproxBBox(Handle, Min, Max);
-                bimBBoxes[Path] = new Box3D
+                if (!bimBBoxes.ContainsKey(Path))
                 {
-                    MinX = Min[0],
-                    MinY = Min[1],
-                    MinZ = Min[2],
-                    MaxX = Max[0],
-                    MaxY = Max[1],
-                    MaxZ = Max[2],
-                };
+                    double[] Min = new double[3];
+                    double[] Max = new double[3];
+                    NativeMethods.BimGetApproxBBox(Handle, Min, Max);
+                    bimBBoxes[Path] = new Box3D
+                    {
+                        MinX = Min[0],
+                        MinY = Min[1],
+                        MinZ = Min[2],
+                        MaxX = Max[0],
+                        MaxY = Max[1],
+                        MaxZ = Max[2],
+                    };
+                }
+                box = bimBBoxes[Path];
             }
-            box = bimBBoxes[Path];
             return new double[] {
                     box.MinX, box.MinY, box.MinZ,
                     box.MaxX, box.MaxY, box.MaxZ
@@ -268,8 +278,9 @@ namespace ThreeDML.FeatureLayer
                 return null;
             }
 
-            // With no open loader the position is read straight from the file on disk.
-            if (Handle == null)
+            // For another file, or with no open loader, the position is read straight from the
+            // file on disk.
+            if (Handle == null || path != Path)
             {
                 oriPos.WKT = NativeMethods.BimGetGeoLocationFromFile(path, UnitScale, ref X, ref Y, ref Height, ref haveX, ref haveY, ref haveHeight);
             }
