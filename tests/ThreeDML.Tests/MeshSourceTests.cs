@@ -29,6 +29,14 @@ namespace ThreeDML.Tests
             Assert.EndsWith(Path.Combine("Tile_0", "a.obj"), nodes[1].MeshPath);
             Assert.Equal(nodes[0].Id, nodes[1].ParentId);
             Assert.Null(MeshHelper.GenerateMeshParser(Path.Combine(store.Folder, "model.obj")));
+
+            // A tile written inline in the index counts the nodes it holds.
+            var tile = System.Xml.Linq.XDocument.Load(Path.Combine(store.Folder, "Tile_0", "Tile_0.xml")).Root.Element("Tile");
+            var inline = Path.Combine(store.Folder, "Tile_0", "LODTreeExport.xml");
+            File.WriteAllText(inline, "<LODTreeExport><ModelOriginMode>NodeCenter</ModelOriginMode><SRS>EPSG:32633</SRS><Local x=\"500000\" y=\"5760000\" z=\"0\"/>" + tile + "</LODTreeExport>");
+            var inlineParser = MeshHelper.GenerateMeshParser(inline);
+            Assert.Equal(3, inlineParser.GetNodesCount());
+            Assert.Equal(3, inlineParser.Count());
         }
 
         [Theory]

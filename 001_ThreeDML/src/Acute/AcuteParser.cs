@@ -229,7 +229,7 @@ namespace ThreeDML.Acute
             }
             else
             {
-                throw new NotSupportedException(string.Format(CultureInfo.CurrentCulture, "Model mode {0} is not supported", Document.Root.Element("modelOriginMode").Value));
+                throw new NotSupportedException(string.Format(CultureInfo.CurrentCulture, "Model mode {0} is not supported", Document.Root.Element(XmlStrings.ModelOriginMode).Value));
             }
         }
 
@@ -315,10 +315,11 @@ namespace ThreeDML.Acute
 
         int GetNodeCountFromAcuteV2()
         {
+            // A tile written inline in the index counts the nodes it holds.
             var result = Document.Root.Elements(XmlStrings.Tile)
-                .Select(tile => Path.Combine(BasePath, tile.Attribute(XmlStrings.TilePath).Value))
                 .ToList()
-                .Sum(path => GetNodeCountFromTileFile(path));
+                .Sum(tile => tile.Attribute(XmlStrings.TilePath) == null ? tile.Descendants(XmlStrings.Node).Count()
+                    : GetNodeCountFromTileFile(Path.Combine(BasePath, tile.Attribute(XmlStrings.TilePath).Value)));
             return result;
         }
 
@@ -455,7 +456,7 @@ namespace ThreeDML.Acute
                     {
                         // On parse failure vod becomes 0, so the external metadata.xml lookup runs
                         // only for versions 1.1 and above.
-                        double.TryParse(codeSrsv,out vod);
+                        double.TryParse(codeSrsv, NumberStyles.Float, CultureInfo.InvariantCulture, out vod);
                     }
 
                     if (vod >= 1.1)
