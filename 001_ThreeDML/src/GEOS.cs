@@ -56,6 +56,8 @@ namespace ThreeDML
             [DllImport(DLLName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
             public static extern IntPtr GEOSGeomToWKB_buf_r(GEOSContextHandle_t handle, GEOSGeometry g, ref int size);
             [DllImport(DLLName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+            public static extern void GEOSFree_r(GEOSContextHandle_t handle, IntPtr buffer);
+            [DllImport(DLLName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
             public static extern GEOSGeometry GEOSIntersection(GEOSGeometry g1, GEOSGeometry g2);
             [DllImport(DLLName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
             public static extern GEOSGeometry GEOSDifference_r(GEOSContextHandle_t handle, GEOSGeometry g1, GEOSGeometry g2);
@@ -281,8 +283,8 @@ namespace ThreeDML
         }
 
         /// <summary>
-        /// Copies the native WKB buffer into managed memory; size is set by the call and the byte
-        /// array is sized from it.
+        /// Copies the native WKB buffer into managed memory and frees it; size is set by the call
+        /// and the byte array is sized from it.
         /// </summary>
         public static byte[] GeosGemotryToWKB(GEOSGeometry g)
         {
@@ -291,6 +293,7 @@ namespace ThreeDML
 
             byte[] buffer = new byte[size];
             Marshal.Copy(ptr, buffer, 0, size);
+            NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
             return buffer;
         }
 
@@ -333,18 +336,19 @@ namespace ThreeDML
         }
 
         /// <summary>
-        /// The resulting geometry and the WKB buffer are both allocated by GEOS; only the bytes
-        /// copied into ret2 reach the caller.
+        /// The resulting geometry and the WKB buffer are both allocated by GEOS and released here;
+        /// only the bytes copied into ret2 reach the caller.
         /// </summary>
         public static byte[] Difference(GEOSGeometry geom1, GEOSGeometry geom2)
         {
             byte[] ret2 = null;
-            var geom = NativeMethods.GEOSDifference_r(GEOSContextHandle.Value, geom1, geom2);
+            using var geom = NativeMethods.GEOSDifference_r(GEOSContextHandle.Value, geom1, geom2);
             int geomlength = 0;
             var ptr = NativeMethods.GEOSGeomToWKB_buf_r(GEOSContextHandle.Value, geom, ref geomlength);
 
             ret2 = new byte[geomlength];
             Marshal.Copy(ptr, ret2, 0, geomlength);
+            NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
 
             return ret2;
         }
@@ -362,12 +366,13 @@ namespace ThreeDML
         public static byte[] Union(GEOSGeometry geom1, GEOSGeometry geom2)
         {
             byte[] ret2 = null;
-            var geom = NativeMethods.GEOSUnion_r(GEOSContextHandle.Value, geom1, geom2);
+            using var geom = NativeMethods.GEOSUnion_r(GEOSContextHandle.Value, geom1, geom2);
             int geomlength = 0;
             var ptr = NativeMethods.GEOSGeomToWKB_buf_r(GEOSContextHandle.Value, geom, ref geomlength);
 
             ret2 = new byte[geomlength];
             Marshal.Copy(ptr, ret2, 0, geomlength);
+            NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
 
             return ret2;
         }
@@ -403,12 +408,19 @@ namespace ThreeDML
                 bGeom = geom2;
             }
 
-            var geom = NativeMethods.GEOSSymDifference_r(GEOSContextHandle.Value, aGeom, bGeom);
+            using var geom = NativeMethods.GEOSSymDifference_r(GEOSContextHandle.Value, aGeom, bGeom);
+            // The snapped copies are this method's own.
+            if (gridSize != null)
+            {
+                aGeom.Dispose();
+                bGeom.Dispose();
+            }
             int geomlength = 0;
             var ptr = NativeMethods.GEOSGeomToWKB_buf_r(GEOSContextHandle.Value, geom, ref geomlength);
 
             ret2 = new byte[geomlength];
             Marshal.Copy(ptr, ret2, 0, geomlength);
+            NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
 
             return ret2;
         }
@@ -421,12 +433,13 @@ namespace ThreeDML
             {
                 // The intersection is computed and serialized while both inputs are still inside
                 // the using scope.
-                var geom = NativeMethods.GEOSIntersection_r(GEOSContextHandle.Value, geom1, geom2);
+                using var geom = NativeMethods.GEOSIntersection_r(GEOSContextHandle.Value, geom1, geom2);
                 int geomlength = 0;
                 var ptr = NativeMethods.GEOSGeomToWKB_buf_r(GEOSContextHandle.Value, geom, ref geomlength);
 
                 ret2 = new byte[geomlength];
                 Marshal.Copy(ptr, ret2, 0, geomlength);
+                NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
             }
             return ret2;
         }
