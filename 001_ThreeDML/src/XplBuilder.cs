@@ -148,8 +148,8 @@ namespace ThreeDML
                     data = new byte[0];
                 }
                 int dataSize = data.Length;
-                // Unmanaged copy for the native call; it is freed only after all results are read
-                // below.
+                // Unmanaged copy for the native call; it is freed in the finally block below, after
+                // all results are read.
                 IntPtr ptr = Marshal.AllocHGlobal(dataSize);
                 Marshal.Copy(data, 0, ptr, dataSize);
                 modelGeo3DML.ModelData = ptr;
@@ -191,7 +191,7 @@ namespace ThreeDML
                         newIndex.MeshPath = index.MeshPath;
                         // Database models keep the resolution and minimum range stored with the
                         // index.
-                        if (_Is3DMLOpened)
+                        if (_Is3DMLSource && _Is3DMLOpened)
                         {
                             newIndex.Resolution = index.Resolution;
                             newIndex.MinRange = index.MinRange;
@@ -206,17 +206,16 @@ namespace ThreeDML
                         result.Add(outMesh);
                     }
 
-                    // Freed only on success; an exception during conversion skips this free.
-                    if ((_Is3DMLSource && _Is3DMLOpened) && modelGeo3DML.ModelData != IntPtr.Zero)
-                    {
-                        Marshal.FreeHGlobal(modelGeo3DML.ModelData);
-                    }
-
                     return result;
                 }
             }
             finally
             {
+                // Freed whether the conversion succeeded or threw.
+                if ((_Is3DMLSource && _Is3DMLOpened) && modelGeo3DML.ModelData != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(modelGeo3DML.ModelData);
+                }
                 modelGeo3DML.Dispose();
             }
         }
@@ -354,7 +353,11 @@ namespace ThreeDML
         public void Dispose()
         {
             // Later Convert2XPLCore enumerations yield nothing once this is set; a second Dispose
-            // releases the reference again.
+            // does nothing, so the reference is released once.
+            if (disposed)
+            {
+                return;
+            }
             disposed = true;
             Terra3DMLInitialize.Uninitialize();
         }
