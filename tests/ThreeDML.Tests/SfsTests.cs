@@ -61,6 +61,16 @@ namespace ThreeDML.Tests
         }
 
         [Fact]
+        public void CachedAnswerIsAskedForAgainOnceItExpires()
+        {
+            var cache = new Db.SFS.MemoryCache();
+            var expired = new Db.SFS.CachePolicy { Expiration = TimeSpan.Zero };
+            Assert.Equal(1, cache.GetOrAdd("GetCapabilities", () => 1, expired));
+            System.Threading.Thread.Sleep(10);
+            Assert.Equal(2, cache.GetOrAdd("GetCapabilities", () => 2, expired));
+        }
+
+        [Fact]
         public void ServerErrorComesBackAsTheReportedException()
         {
             using var store = new TempStore();

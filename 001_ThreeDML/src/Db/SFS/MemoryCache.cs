@@ -21,9 +21,11 @@ namespace ThreeDML.Db.SFS
             }
             else
             {
-                // A value already stored under the key is returned regardless of age, and the cast
-                // throws if it was stored with a different type. Under concurrency the factory may
-                // run more than once for the same key, though only one result is kept.
+                // Expired entries are dropped first, so a value is returned only while it is
+                // fresh. The cast throws if it was stored with a different type. Under concurrency
+                // the factory may run more than once for the same key, though only one result is
+                // kept.
+                TrimExpired();
                 return (T)Items.GetOrAdd(key, s =>
                 {
                     var cacheItem = new CacheItem
@@ -46,10 +48,8 @@ namespace ThreeDML.Db.SFS
 
             foreach (string key in keysToRemove)
             {
-                // The indexer throws if another thread removed the key after the snapshot was
-                // taken.
-                CacheItem item = Items[key];
-                if (item != null && item.ExpiresAt < DateTime.Now)
+                // Another thread may have removed the key after the snapshot was taken.
+                if (Items.TryGetValue(key, out CacheItem item) && item != null && item.ExpiresAt < DateTime.Now)
                 {
                     Items.TryRemove(key, out item);
                 }
