@@ -60,7 +60,7 @@ namespace ThreeDML.Db
                 {
                     // Leading slashes and question marks are trimmed before prefixing, which is
                     // why a UNC path needs the "UNC\" part to keep its server name.
-                    filename = @"\\\?\" + UncTemplate + filename.TrimStart('\\', '/', '?');
+                    filename = @"\\?\" + UncTemplate + filename.TrimStart('\\', '/', '?');
                 }
                 // ToFullPath=0 keeps the provider from normalising the prefixed path; the "-none"
                 // VFS is picked when the file should be opened without locking.
@@ -71,7 +71,7 @@ namespace ThreeDML.Db
                 Adapter = new DbAdapterSqlite(),
                 ReadOnly = readOnly,
                 UnlockDB = unlockDB,
-                ConnectionString = $"{(readOnly ? "Mode=ReadOnly;" : "")}{addOptions}DataSource=\"{filename}\";{(MaxPoolSize.HasValue ? "Pooling=True;" : string.Empty)}",
+                ConnectionString = $"{(readOnly ? "Mode=ReadOnly;" : "")}{addOptions}DataSource=\"{filename}\";{(MaxPoolSize.HasValue ? $"Pooling=True;Max Pool Size={MaxPoolSize};" : string.Empty)}",
             };
         }
 
