@@ -34,11 +34,14 @@ namespace ThreeDML.Db.SFS
             request.CookieContainer = new CookieContainer();
             try
             {
-                // With no cookie, or a string without '=', indexing throws and the request is sent
-                // without a cookie.
-                Cookie cookie = new Cookie(cook.Split('=')[0], cook.Split('=')[1]);
-                cookie.Domain = request.RequestUri.Host;
-                request.CookieContainer.Add(cookie);
+                // The store gives "name=value; name2=value2", and a value may hold '='. With no
+                // cookie, or a pair without '=', indexing throws and no further cookie is added.
+                foreach (var nameValue in cook.Split(';').Select(c => c.Trim().Split(new[] { '=' }, 2)))
+                {
+                    Cookie cookie = new Cookie(nameValue[0], nameValue[1]);
+                    cookie.Domain = request.RequestUri.Host;
+                    request.CookieContainer.Add(cookie);
+                }
             }
             catch (Exception)
             {
