@@ -45,6 +45,12 @@ namespace UIBase.Tests
             Assert.Equal(4, stack.Peek());
             stack.Clear();
             Assert.Throws<InvalidOperationException>(() => stack.Pop());
+
+            // A stack without room still takes the newest item.
+            var none = new LimitedStack<int>(0);
+            none.Push(1);
+            none.Push(2);
+            Assert.Equal(new[] { 2 }, none.ToArray());
         }
     }
 }

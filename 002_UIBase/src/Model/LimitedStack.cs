@@ -22,9 +22,9 @@ namespace UIBase.Model
 
         public void Push(T item)
         {
-            // A limit of zero or less leaves the list empty here, and the new item is still added,
-            // so Count can exceed Limit by one.
-            while (_stack.Count >= Limit)
+            // With a limit of zero or less the list is emptied here, and the new item is still
+            // added, so Count can exceed Limit by one.
+            while (_stack.Count > 0 && _stack.Count >= Limit)
             {
                 _stack.RemoveAt(0);
             }
