@@ -18,6 +18,16 @@ namespace UIBase
             var size       = Marshal.SizeOf(typeof(T));
             var buffer     = new byte[size];
             var readBytes  = stream.Read(buffer, 0, size);
+            // A stream may give fewer bytes per read; one that ends inside the struct gives none.
+            while (readBytes < size)
+            {
+                var more = stream.Read(buffer, readBytes, size - readBytes);
+                if (more == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                readBytes += more;
+            }
             // Pinned so the garbage collector cannot move the array while its raw address is read.
             var bufferPtr  = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
             var structure = (T)Marshal.PtrToStructure(bufferPtr.AddrOfPinnedObject(), typeof(T));

@@ -38,6 +38,8 @@ namespace UIBase.Tests
             Assert.Equal(2, header.Version);
             Assert.Equal(0.5, header.Scale);
             Assert.Equal(14, stream.Position);
+            // A stream that ends inside the struct gives no struct.
+            Assert.Throws<EndOfStreamException>(() => new MemoryStream(new byte[] { 1, 2, 3 }).ReadStruct<Header>());
         }
     }
 }
