@@ -80,14 +80,19 @@ namespace UIBase.Controller
   public class SLLoggerWrapper
   {
     /// <summary>
+    /// The default log file's handle, held for the process's life so that no finalizer closes the
+    /// file while logging goes on.
+    /// </summary>
+    private static LogFileSafeHandle _defaultLogFile;
+
+    /// <summary>
     /// Registers the logger ActiveX before creating the default log file; the returned object keeps
     /// that registration and the caller must dispose it.
     /// </summary>
     public static IDisposable CreateLoggerInstance()
     {
       IDisposable res = UIBase.Controller.ComLoaderWrapper.RegisterLoggerActiveX();
-      // The handle returned by the native call is discarded here.
-      NativeMethods.logger_CreateDefaultFile();
+      _defaultLogFile = NativeMethods.logger_CreateDefaultFile();
       return res;
     }
 
