@@ -107,9 +107,9 @@ namespace ThreeDML.Db
 
         public IEnumerable<IndexAndMesh> GetMeshes(IEnumerable<Index> indexes, int partitionSize = 1000)
         {
-            // ToDictionary throws if two rows share a mesh id. The partitionSize argument of this
-            // method is not passed on; the batch size is always 1000.
-            Dictionary<long, Mesh> meshes = GetMeshes(indexes.Select(index => index.MeshId), 1000).ToDictionary(m => m.Id);
+            // Each mesh id is asked for once, so no two batches return the same mesh and
+            // ToDictionary sees each id once.
+            Dictionary<long, Mesh> meshes = GetMeshes(indexes.Select(index => index.MeshId).Distinct(), partitionSize).ToDictionary(m => m.Id);
 
 
             // indexes is enumerated a second time here, so it must give the same items both times.
@@ -255,9 +255,11 @@ namespace ThreeDML.Db
                 Adapter.AddParameter(cmd, indexId, "Id");
                 using (var reader = cmd.ExecuteReader())
                     {
-                        // The result of Read() is not checked. The row values are read even when
-                        // no row matched the id.
-                        reader.Read();
+                        // No row for the id gives null.
+                        if (!reader.Read())
+                        {
+                            return null;
+                        }
                         return GetIndexAndMesh(reader.GetValues());
                     }
             }
