@@ -182,7 +182,8 @@ public class SWIGStringHelper {
     if (bytes == null)
       throw new ArgumentNullException ("bytes");
 
-    length = length ?? bytes.Length;
+    // Defaults to the rest of the array after offset.
+    length = length ?? (bytes.Length - offset);
 
     if (offset < 0 || offset > bytes.Length)
       throw new ArgumentOutOfRangeException ("offset", "Offset is out of range.");
@@ -205,14 +206,15 @@ public class SWIGStringHelper {
       if (b1 == 0x2b && b2 == 0x2f && b3 == 0x76 && (b4 == 0x38 || b4 == 0x39 || b4 == 0x2b || b4 == 0x2f))
         return Encoding.UTF7;
 
-      if (b1 == 0xfe && b2 == 0xff && b3 == 0x00 && b4 == 0x00)
+      if (b1 == 0xff && b2 == 0xfe && b3 == 0x00 && b4 == 0x00)
         return Encoding.UTF32;
 
-      if (b4 == 0xfe && b3 == 0xff && b2 == 0 && b1 == 0)
+      if (b1 == 0 && b2 == 0 && b3 == 0xfe && b4 == 0xff)
         throw new NotSupportedException ("The byte order mark specifies UTF-32 in big endian order, which is not supported by .NET.");
 
     } 
-    else if (length >= 3) 
+    // The two- and three-byte marks are checked on any range of three bytes or more.
+    if (length >= 3) 
     {
       // We still can indirectly disambiguate Unicode by looking for a Byte Order Mark....
       var b1 = bytes[offset];
@@ -248,8 +250,8 @@ public class SWIGStringHelper {
       }
     }
       
-    // The whole buffer is valid UTF-8....
-    if (IsUtf8 (bytes))
+    // The range is valid UTF-8....
+    if (IsUtf8 (bytes, offset, length))
       return Encoding.UTF8;
 
     // Null means no encoding could be told apart.
