@@ -66,6 +66,8 @@ namespace ThreeDML.Acute
             this.SynchronizationToken.ReportProgress(SynchronizationToken.Progress.ProcessStarted, 0);
 
             this.ExportProcess = StartExportProcess();
+            // The process, with its handle and pipes, is released when Execute ends.
+            using var exportProcess = this.ExportProcess;
 
             /* Monitoring thread. */
             Task monitoringTask = this.TaskFactory.StartNew(() =>
