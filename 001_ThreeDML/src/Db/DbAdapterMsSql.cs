@@ -152,10 +152,11 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
                 // throws here, unlike the async path.
                 var version =
                     new Version((cmd.ExecuteScalar().ToString()));
-                // Major versions below 10 are rejected; the connection is already open at this
-                // point and the exception leaves it open.
+                // Major versions below 10 are rejected; the connection, already open at this
+                // point, is closed first.
                 if (version.Major < 10)
                 {
+                    res.Dispose();
                     throw new NotSupportedException(Strings.MsSQL_UnsupportedVersion);
                 }
             }
@@ -175,6 +176,7 @@ create index  {0}_Index_PredictableLayerUID on  {0}_Index(PredictableLayerUID);
                     new Version((await cmd.ExecuteScalarAsync())?.ToString() ?? "0.0");
                 if (version.Major < 10)
                 {
+                    await res.DisposeAsync();
                     throw new NotSupportedException(Strings.MsSQL_UnsupportedVersion);
                 }
             }
