@@ -16,6 +16,7 @@ namespace ThreeDML.Db
     internal class DbAdapterOracle:DbAdapter
     {
         static DbProviderFactory Factory { get; set; }
+        private static readonly object InitLock = new object();
         private static PropertyInfo BindByName { get; set; }        
         private static Type OracleBlob { get; set; }
         private static MethodInfo OracleBlobAppend { get; set; }
@@ -63,11 +64,14 @@ namespace ThreeDML.Db
 
         public DbAdapterOracle()
         {
-            // The members are static and filled on the first construction only; the null check is
-            // not synchronised, so two threads can both run the load.
-            if (Factory == null)
+            // The members are static and filled on the first construction only, under a lock, so
+            // no thread sees Factory set before the other members.
+            lock (InitLock)
             {
-                InitFromReflection();
+                if (Factory == null)
+                {
+                    InitFromReflection();
+                }
             }
 
             // long and int both map to Oracle "int"; strings are capped at NVARCHAR2(2000).
@@ -322,7 +326,15 @@ end;";
         {
             var res = Factory.CreateConnection();
             res.ConnectionString = connectionString;
-            res.Open();
+            try
+            {
+                res.Open();
+            }
+            catch
+            {
+                res.Dispose();
+                throw;
+            }
             return res;
         }
 
@@ -331,7 +343,15 @@ end;";
         {
             var res = Factory.CreateConnection();
             res.ConnectionString = connectionString;
-            await res.OpenAsync();
+            try
+            {
+                await res.OpenAsync();
+            }
+            catch
+            {
+                await res.DisposeAsync();
+                throw;
+            }
             return res;
         }
 
