@@ -165,7 +165,7 @@ namespace ThreeDML
             get
             {
                 // An absent Projection element gives an empty WKT instead of throwing.
-                return new Projection(this.ToString(this.ProjectXML.Element(ns + "Projection").Element(ns + "WKT")));
+                return new Projection(this.ToString(this.ProjectXML.Element(ns + "Projection")?.Element(ns + "WKT")));
             }
         }
 
