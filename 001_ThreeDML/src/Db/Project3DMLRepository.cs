@@ -121,6 +121,8 @@ namespace ThreeDML.Db
             {
               return Adapter.To<long>(srid);
             }
+            // With no existing SRID to fall back on, the failed insert is reported.
+            throw;
           }
           // When the create query returns no value, the SRID that was just written is returned.
           return resultSrid is {} ? Adapter.To<long>(resultSrid) : genSrid;
