@@ -69,7 +69,7 @@ namespace ThreeDML
         {
             // The id column must be present, or the dictionary indexer throws. A null geometry
             // leaves the bounds at 0 and WKB null.
-            this.FID = DbAdapter.Convert<int>(values[Feature.FID_COLUMN]);
+            this.FID = DbAdapter.Convert<long>(values[Feature.FID_COLUMN]);
             if (values[Feature.GEOMETRY_COLUMN] != null)
             {
                 using (Geometry geometry = Geometry.CreateFromWkb((byte[])values[Feature.GEOMETRY_COLUMN]))
