@@ -130,13 +130,11 @@ namespace ThreeDML
             // After collecting meshes and features rebuild the mini trees.
             RebuildMiniTree();
 
-            // Resolution range and Ready state are written only when the run was not cancelled.
-            if (!SynchronizationToken.CancelationRequested)
-                FinalizeProject(TargetRepository, TargetProject);
-
-            //try to update the project to ready state
+            //try to update the project to ready state: resolution range and Ready state are
+            // written only when the run was not cancelled.
             if (!SynchronizationToken.CancelationRequested)
             {
+                FinalizeProject(TargetRepository, TargetProject);
                 TargetProject.State = Project3DMLState.Ready;
                 TargetRepository.CreateOrUpdate(TargetProject);
             }

@@ -116,9 +116,8 @@ namespace ThreeDML.Tests
             target.ResetSequences(project);
             Call(extract, "RebuildMiniTree");
             if (!extract.SynchronizationToken.CancelationRequested)
-                Call(typeof(Extract3DML), "FinalizeProject", target, project);
-            if (!extract.SynchronizationToken.CancelationRequested)
             {
+                Call(typeof(Extract3DML), "FinalizeProject", target, project);
                 project.State = Project3DMLState.Ready;
                 target.CreateOrUpdate(project);
             }
