@@ -132,12 +132,12 @@ namespace ThreeDML
 
             if (PreviewMode && (MeshLayerSources.Count != 1 || ClassificationLayerSources.Count != 0))
             {
-                throw new NotSupportedException(string.Format((IFormatProvider)CultureInfo.CurrentCulture, Properties.Strings.Create3DML_InvalidPreviewParameters));
+                throw new NotSupportedException(string.Format(CultureInfo.CurrentCulture, Properties.Strings.Create3DML_InvalidPreviewParameters));
             }
 
             if (WorstResolution < 0 || BestResolution < 0 || WorstResolution <= BestResolution)
             {
-                throw new Exception(string.Format((IFormatProvider)CultureInfo.CurrentCulture, Properties.Strings.Create3DML_InvalidResolutionValues));
+                throw new Exception(string.Format(CultureInfo.CurrentCulture, Properties.Strings.Create3DML_InvalidResolutionValues));
             }
 
             InitProgress();
@@ -340,7 +340,7 @@ namespace ThreeDML
             var loaderSettings = Loader3DSettings.Defaults();
             loaderSettings.ImageQuality = ImageQuality;
             loaderSettings.DuplicateFaces = false;
-            IXplBuilder xplBuilder = !PreviewMode ? (IXplBuilder)new XplBuilder(loaderSettings) : (IXplBuilder)new XplBuilderPreview();
+            IXplBuilder xplBuilder = !PreviewMode ? new XplBuilder(loaderSettings) : new XplBuilderPreview();
 
             try
             {
@@ -399,7 +399,7 @@ namespace ThreeDML
             var projects = dbWriter.GetProjects();
             if (projects.Count() > 1)
             {
-                throw new Exception(string.Format((IFormatProvider)CultureInfo.CurrentCulture, Properties.Strings.OneProjectInSQLite));
+                throw new Exception(string.Format(CultureInfo.CurrentCulture, Properties.Strings.OneProjectInSQLite));
             }
 
             var project = projects.FirstOrDefault();
@@ -423,7 +423,7 @@ namespace ThreeDML
                 {
                     if (!Configuration3DML.Instance.Resume_IgnoreHash)
                     {
-                        throw new Exception(string.Format((IFormatProvider)CultureInfo.CurrentCulture, Properties.Strings.Create3DML_InvalidCheckSum));
+                        throw new Exception(string.Format(CultureInfo.CurrentCulture, Properties.Strings.Create3DML_InvalidCheckSum));
                     }
                 }
             }
@@ -436,7 +436,7 @@ namespace ThreeDML
             EnumerableExtentions.ForEach(ClassificationLayerSources, source =>
             {
                 using var f = FeatureLayerParser.Create(source.Path, null, source.Tolerance);
-                SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(string.Format((IFormatProvider)CultureInfo.CurrentCulture, Properties.Strings.BuildProgressAggregator_ClassificationLayerProcessing, source.Title, source.Path), f.GetFeatureCount(), invariant: 0.001));
+                SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(string.Format(CultureInfo.CurrentCulture, Properties.Strings.BuildProgressAggregator_ClassificationLayerProcessing, source.Title, source.Path), f.GetFeatureCount(), invariant: 0.001));
             });
 
             long totalModelsToMerge = 0;
@@ -447,8 +447,8 @@ namespace ThreeDML
                 var f = MeshHelper.GenerateMeshParser(source.Path);
                 f.MaxBestResolution = BestResolution;
                 var nodesCount = f.GetNodesCount();
-                SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(string.Format((IFormatProvider)CultureInfo.CurrentCulture, Properties.Strings.BuildProgressAggregator_MeshLayerProcessing, source.Title, source.Path), nodesCount, 1));
-                SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(string.Format((IFormatProvider)CultureInfo.CurrentCulture, Properties.Strings.BuildProgressAggregator_MeshLayerAdjusting, source.Title, source.Path), f.GetTilesCount(), 10));
+                SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(string.Format(CultureInfo.CurrentCulture, Properties.Strings.BuildProgressAggregator_MeshLayerProcessing, source.Title, source.Path), nodesCount, 1));
+                SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(string.Format(CultureInfo.CurrentCulture, Properties.Strings.BuildProgressAggregator_MeshLayerAdjusting, source.Title, source.Path), f.GetTilesCount(), 10));
 
                 if (acuteBuildAlgorithm == 2)
                 {
@@ -467,7 +467,7 @@ namespace ThreeDML
             EnumerableExtentions.ForEach(ModelsLayersSources, source =>
             {
                 using var f = FeatureLayerParser.Create(source.Path);
-                SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(string.Format((IFormatProvider)CultureInfo.CurrentCulture, Properties.Strings.BuildProgressAggregator_ModelsLayerProcessing, source.Title, source.Path), f.GetFeatureCount(), 1));
+                SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(string.Format(CultureInfo.CurrentCulture, Properties.Strings.BuildProgressAggregator_ModelsLayerProcessing, source.Title, source.Path), f.GetFeatureCount(), 1));
 
                 totalModelsToMerge += f.GetFeatureCount();
             });

@@ -25,7 +25,7 @@ namespace ThreeDML.Db
     public Project3DMLRepository(DbDriver driver)
       : base(driver)
     {
-      if (driver.SchemaVersion == (Version)null)
+      if (driver.SchemaVersion == null)
       {
         if (driver.ReadOnly)
         {

@@ -19,7 +19,7 @@ namespace ThreeDML.FeatureLayer {
 					// For OGR layers, the first extra argument, if it is a double, is the buffer
 					// distance.
 					if(additionalParams.Length > 0 && additionalParams[0] is double) {
-						ogrParser.Buffer = ((double)additionalParams[0]);
+						ogrParser.Buffer = (double)additionalParams[0];
 					}
 					parser = ogrParser;
 					break;
@@ -36,11 +36,11 @@ namespace ThreeDML.FeatureLayer {
 					if(additionalParams.Length > 0) {
 						if(additionalParams[0] is string && additionalParams.Length > 1 && additionalParams[1] is double)
 						{ 
-							fbxParser.Buffer = ((double)additionalParams[1]);
+							fbxParser.Buffer = (double)additionalParams[1];
 						}
 						else if (additionalParams[0] is double)
 						{
-                            fbxParser.Buffer = ((double)additionalParams[0]);
+                            fbxParser.Buffer = (double)additionalParams[0];
                         }
 					}
 					parser = fbxParser;

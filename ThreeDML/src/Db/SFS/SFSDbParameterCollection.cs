@@ -55,7 +55,7 @@ namespace ThreeDML.Db.SFS
 
         public override System.Collections.IEnumerator GetEnumerator()
         {
-            return (System.Collections.IEnumerator)Items.GetEnumerator();
+            return Items.GetEnumerator();
         }
 
         protected override DbParameter GetParameter(string parameterName)
@@ -101,7 +101,7 @@ namespace ThreeDML.Db.SFS
 
         public override void Remove(object value)
         {
-            Items.Remove(((SFSDbParameter)value));
+            Items.Remove((SFSDbParameter)value);
         }
 
         public override void RemoveAt(string parameterName)
