@@ -131,9 +131,7 @@ namespace ThreeDML
                             g.FlattenTo2D();
                             byte[] b = new byte[g.WkbSize()];
                             g.ExportToWkb(b);
-                            GEOS.GEOSGeometry gr = null;
-
-                            using (gr = GEOS.Buffer(b, buffer, bufferQuadSegments))
+                            using (var gr = GEOS.Buffer(b, buffer, bufferQuadSegments))
                             {
 
                                 Geometry bg = Geometry.CreateFromWkb(GEOS.GeosGemotryToWKB(gr));

@@ -337,20 +337,19 @@ namespace ThreeDML
 
         /// <summary>
         /// The resulting geometry and the WKB buffer are both allocated by GEOS and released here;
-        /// only the bytes copied into ret2 reach the caller.
+        /// only the bytes copied into result reach the caller.
         /// </summary>
         public static byte[] Difference(GEOSGeometry geom1, GEOSGeometry geom2)
         {
-            byte[] ret2 = null;
             using var geom = NativeMethods.GEOSDifference_r(GEOSContextHandle.Value, geom1, geom2);
             int geomlength = 0;
             var ptr = NativeMethods.GEOSGeomToWKB_buf_r(GEOSContextHandle.Value, geom, ref geomlength);
 
-            ret2 = new byte[geomlength];
-            Marshal.Copy(ptr, ret2, 0, geomlength);
+            var result = new byte[geomlength];
+            Marshal.Copy(ptr, result, 0, geomlength);
             NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
 
-            return ret2;
+            return result;
         }
 
 
@@ -365,16 +364,15 @@ namespace ThreeDML
 
         public static byte[] Union(GEOSGeometry geom1, GEOSGeometry geom2)
         {
-            byte[] ret2 = null;
             using var geom = NativeMethods.GEOSUnion_r(GEOSContextHandle.Value, geom1, geom2);
             int geomlength = 0;
             var ptr = NativeMethods.GEOSGeomToWKB_buf_r(GEOSContextHandle.Value, geom, ref geomlength);
 
-            ret2 = new byte[geomlength];
-            Marshal.Copy(ptr, ret2, 0, geomlength);
+            var result = new byte[geomlength];
+            Marshal.Copy(ptr, result, 0, geomlength);
             NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
 
-            return ret2;
+            return result;
         }
 
         public static byte[] SymetricDifference(byte[] wkb, byte[] wkb2, double? gridSize = null)
@@ -393,7 +391,6 @@ namespace ThreeDML
         /// </summary>
         public static byte[] SymetricDifference(GEOSGeometry geom1, GEOSGeometry geom2, double? gridSize = null)
         {
-            byte[] ret2 = null;
             GEOSGeometry aGeom;
             GEOSGeometry bGeom;
             if (gridSize != null)
@@ -418,16 +415,16 @@ namespace ThreeDML
             int geomlength = 0;
             var ptr = NativeMethods.GEOSGeomToWKB_buf_r(GEOSContextHandle.Value, geom, ref geomlength);
 
-            ret2 = new byte[geomlength];
-            Marshal.Copy(ptr, ret2, 0, geomlength);
+            var result = new byte[geomlength];
+            Marshal.Copy(ptr, result, 0, geomlength);
             NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
 
-            return ret2;
+            return result;
         }
 
         public static byte[] Intersection(byte[] wkb, byte[] wkb2)
         {
-            byte[] ret2 = null;
+            byte[] result = null;
             using (var geom1 = NativeMethods.GEOSGeomFromWKB_buf_r(GEOSContextHandle.Value, wkb, wkb.Length))
             using (var geom2 = NativeMethods.GEOSGeomFromWKB_buf_r(GEOSContextHandle.Value, wkb2, wkb2.Length))
             {
@@ -437,11 +434,11 @@ namespace ThreeDML
                 int geomlength = 0;
                 var ptr = NativeMethods.GEOSGeomToWKB_buf_r(GEOSContextHandle.Value, geom, ref geomlength);
 
-                ret2 = new byte[geomlength];
-                Marshal.Copy(ptr, ret2, 0, geomlength);
+                result = new byte[geomlength];
+                Marshal.Copy(ptr, result, 0, geomlength);
                 NativeMethods.GEOSFree_r(GEOSContextHandle.Value, ptr);
             }
-            return ret2;
+            return result;
         }
 
         public static bool Overlaps(GEOSGeometry geom1, GEOSGeometry geom2)

@@ -96,8 +96,7 @@ namespace ThreeDML
                         {
                             if (_Is3DMLSource)
                             {
-                                var data = _dbReader.GetMesh(_Project, index.MeshId).GetAwaiter().GetResult();
-                                resultData = data;
+                                resultData = _dbReader.GetMesh(_Project, index.MeshId).GetAwaiter().GetResult();
                             }
                             else
                             {

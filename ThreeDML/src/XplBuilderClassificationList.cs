@@ -75,7 +75,7 @@ namespace ThreeDML
 				gchWkb = System.Runtime.InteropServices.GCHandle.Alloc(feature.WKB, System.Runtime.InteropServices.GCHandleType.Pinned);
 				wkbSize = (UInt32)feature.WKB.Length;
 			}
-			UnmanagedStructWrapper<FeatureInfo3DML> result = new UnmanagedStructWrapper<FeatureInfo3DML>
+			return new UnmanagedStructWrapper<FeatureInfo3DML>
 			{
 				Handle = gchWkb,
 				Struct = new FeatureInfo3DML
@@ -87,7 +87,6 @@ namespace ThreeDML
 					Tolerance = layer.Tolerance
 				}
 			};
-			return result;
 		}
 
 		/// <summary>

@@ -316,11 +316,10 @@ namespace ThreeDML.Acute
         int GetNodeCountFromAcuteV2()
         {
             // A tile written inline in the index counts the nodes it holds.
-            var result = Document.Root.Elements(XmlStrings.Tile)
+            return Document.Root.Elements(XmlStrings.Tile)
                 .ToList()
                 .Sum(tile => tile.Attribute(XmlStrings.TilePath) == null ? tile.Descendants(XmlStrings.Node).Count()
                     : GetNodeCountFromTileFile(Path.Combine(BasePath, tile.Attribute(XmlStrings.TilePath).Value)));
-            return result;
         }
 
         static int GetNodeCountFromTileFile(string path)

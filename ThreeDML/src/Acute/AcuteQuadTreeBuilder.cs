@@ -360,8 +360,7 @@ namespace ThreeDML.Acute
         private static IndexAndMesh GetVirtualMesh(Projection projection, double resolution)
         {
             // Inverted bounds mean the first Min/Max comparison always replaces them.
-            var im = new IndexAndMesh() { Index = new Index() { MaxX = double.MinValue, MaxY = double.MinValue, MaxZ = double.MinValue, MinX = double.MaxValue, MinY = double.MaxValue, MinZ = double.MaxValue, Projection = projection, Source = MeshSource.Merged }, Mesh = new Mesh() };
-            return im;
+            return new IndexAndMesh() { Index = new Index() { MaxX = double.MinValue, MaxY = double.MinValue, MaxZ = double.MinValue, MinX = double.MaxValue, MinY = double.MaxValue, MinZ = double.MaxValue, Projection = projection, Source = MeshSource.Merged }, Mesh = new Mesh() };
         }
     }
 }

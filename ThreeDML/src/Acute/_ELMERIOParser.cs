@@ -611,8 +611,7 @@ public class _ELMERIOParser : IHirarchialMeshParser, IEnumerable<Index>
 
             if (idx.MinRange != 0)
             {
-                double resolution = ((2 * Radius) / idx.MinRange);
-                idx.Resolution = resolution;
+                idx.Resolution = (2 * Radius) / idx.MinRange;
             }
 
             idx.PredictableLayerUID = ResumeInfo.PredictableLayerUID;
@@ -657,13 +656,7 @@ public class _ELMERIOParser : IHirarchialMeshParser, IEnumerable<Index>
     {
         if (_Project != null)
         {
-            double x0 = _Project.MinX;
-            double y0 = _Project.MinY;
-            double z0 = _Project.MinZ;
-            double x1 = _Project.MaxX;
-            double y1 = _Project.MaxY;
-            double z1 = _Project.MaxZ;
-            return new double[] { x0, y0, z0, x1, y1, z1 };
+            return new double[] { _Project.MinX, _Project.MinY, _Project.MinZ, _Project.MaxX, _Project.MaxY, _Project.MaxZ };
         }
         return null;
     }

@@ -117,8 +117,7 @@ namespace ThreeDML.Db
                 OracleBlobAppend.Invoke(oracleBlobAsBinary, new object[]{wkbBytes, 0, wkbBytes.Length});
                 value = oracleBlobAsBinary;
             }
-            var res = base.AddParameter(command, value, parameterName);
-            return res;
+            return base.AddParameter(command, value, parameterName);
         }
 
 

@@ -582,10 +582,9 @@ namespace ThreeDML.Db
           idParam.ParameterName = "id";
           idParam.Value = id;
           cmd.Parameters.Add(idParam);
-          var result = await cmd.ExecuteScalarAsync();
           // A missing row gives null; a value that is not a byte array throws
           // InvalidCastException.
-          return (byte[])result;
+          return (byte[])await cmd.ExecuteScalarAsync();
         }
       }
       else
@@ -595,8 +594,7 @@ namespace ThreeDML.Db
           await using (var cmd = session.Command(this.Adapter.GetMeshQuery, project.TablePrefix))
           {
             Adapter.AddParameter(cmd, id, "id");
-            var result = await cmd.ExecuteScalarAsync();
-            return (byte[])result;
+            return (byte[])await cmd.ExecuteScalarAsync();
           }
         });
       }
@@ -610,8 +608,7 @@ namespace ThreeDML.Db
         await using (var cmd = session.Command(Adapter.GetMeshIndexQuery, project.TablePrefix))
         {
           Adapter.AddParameter(cmd, id, "id");
-          var result = await cmd.ExecuteScalarAsync();
-          return (byte[])result;
+          return (byte[])await cmd.ExecuteScalarAsync();
         }
       });
     }

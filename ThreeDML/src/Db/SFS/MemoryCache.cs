@@ -26,15 +26,11 @@ namespace ThreeDML.Db.SFS
                 // the factory may run more than once for the same key, though only one result is
                 // kept.
                 TrimExpired();
-                return (T)Items.GetOrAdd(key, s =>
+                return (T)Items.GetOrAdd(key, s => new CacheItem
                 {
-                    var cacheItem = new CacheItem
-                    {
-                        Data = valueFactory(),
-                        AddedAt = DateTime.Now,
-                        Policy = policy
-                    };
-                    return cacheItem;
+                    Data = valueFactory(),
+                    AddedAt = DateTime.Now,
+                    Policy = policy
                 }).Data;
             }
         }

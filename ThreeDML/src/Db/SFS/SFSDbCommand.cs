@@ -97,8 +97,7 @@ namespace ThreeDML.Db.SFS
 
         public override object ExecuteScalar()
         {
-            DbDataReader reader = null;
-            reader = ExecuteSFSCommand();
+            DbDataReader reader = ExecuteSFSCommand();
 
             // Returns the first column of the first row; an empty result throws rather than
             // returning null.
