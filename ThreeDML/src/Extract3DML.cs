@@ -197,8 +197,8 @@ namespace ThreeDML
             // projection, whatever SRID the source table had.
             long sourceProjectSrsId = this.TargetRepository.GetOrCreateSRS(this.TargetProject.Projection);
 
-            var il = this.SourceRepository.GetProjectFeatureLayers(SourceProject.Id);
-            foreach (var featureLayer in il)
+            var featureLayers = this.SourceRepository.GetProjectFeatureLayers(SourceProject.Id);
+            foreach (var featureLayer in featureLayers)
             {
                 if (SynchronizationToken.CancelationRequested)
                     break;
@@ -272,10 +272,10 @@ namespace ThreeDML
             long meshCount = sourceidxReader.GetIndexCount(ExtractionArea.ToBox3D());
             SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(Properties.Strings.Extract3DML_CopyMeshData, meshCount ));
             var sourceDbReader = new MiniTreeDbReader(this.SourceDriver, this.SourceProject);
-            long minimiesCount = sourceDbReader.GetMiniTreeCount();
+            long miniTreeCount = sourceDbReader.GetMiniTreeCount();
             // The total is the source minitree count, because the target trees do not exist yet.
             // The third argument is a weight for this process.
-            SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(Properties.Strings.Extract3DML_RebuildIndex, minimiesCount, 1000));
+            SynchronizationToken.BuildProgressAggregator.RegisterProcess(new BuildProcess(Properties.Strings.Extract3DML_RebuildIndex, miniTreeCount, 1000));
 
             var repositoryLayers = this.SourceRepository.GetProjectFeatureLayers(SourceProject.Id);
             var sourceLayerReader = new FeatureDbReader(this.SourceDriver);

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using ThreeDML.Db;
 
 using OSGeo.OGR;
-using UILibrary = UIBase;
 
 namespace ThreeDML
 {
@@ -46,7 +45,7 @@ namespace ThreeDML
         //! Feature attribute list. 
         public Dictionary<string, object> Attributes { get; private set; }
         //! Projection in witch the geometry is being represented.
-        public UILibrary.Projection Projection { get; set; }
+        public UIBase.Projection Projection { get; set; }
         //! Calculated feature area with of the feature
         public double GeomArea { get; set; }
         //! Calculated fetaure lenght or boundary lenght
@@ -96,7 +95,7 @@ namespace ThreeDML
         }
 
         //! Create an feature using an OGR feature.
-        internal Feature(OSGeo.OGR.Feature source, wkbGeometryType LayerGeometryType, bool calcAndLength, UILibrary.Projection prj, 
+        internal Feature(OSGeo.OGR.Feature source, wkbGeometryType LayerGeometryType, bool calcAndLength, UIBase.Projection prj, 
             double buffer = 0.0d, int bufferQuadSegments = 2)
             : this()
         {
@@ -405,8 +404,8 @@ namespace ThreeDML
                         var startP = points[i];
                         var p2 = points[i + 1];
                         var angle = Math.Atan2(p2[1] - startP[1], p2[0] - startP[0]);
-                        var o = points[i][0];
-                        var p = points[i][1];
+                        var originX = points[i][0];
+                        var originY = points[i][1];
                         var cos_t = Math.Cos(-angle);
                         var sin_t = Math.Sin(-angle);
                         var minProjectDistance = double.MaxValue;
@@ -417,11 +416,11 @@ namespace ThreeDML
                         {
                             // Points are shifted to the edge's start and rotated by minus the edge
                             // angle, so x runs along the edge and y across it.
-                            var pInc = points[j][0] - o;
-                            var oInc = points[j][1] - p;
+                            var dx = points[j][0] - originX;
+                            var dy = points[j][1] - originY;
 
-                            var x = cos_t * pInc - sin_t * oInc;
-                            var y = sin_t * pInc + cos_t * oInc;
+                            var x = cos_t * dx - sin_t * dy;
+                            var y = sin_t * dx + cos_t * dy;
                             if (x < minProjectDistance)
                                 minProjectDistance = x;
                             if (y < minOrthDistance)

@@ -225,13 +225,13 @@ namespace ThreeDML
         /// </summary>
         private Project3DML Get1stProject(Project3DMLRepository dbReader, bool multiProjectExistException = true)
         {
-            var _ProjectCollection = dbReader.GetProjects();
-            if (multiProjectExistException && _ProjectCollection.Count() > 1)
+            var projects = dbReader.GetProjects();
+            if (multiProjectExistException && projects.Count() > 1)
             {
                 throw new Exception(string.Format(CultureInfo.CurrentCulture, Properties.Strings.OneProjectInSQLite));
             }
 
-            return _ProjectCollection.FirstOrDefault();
+            return projects.FirstOrDefault();
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace ThreeDML
             path = path ?? string.Empty;
             classificationList = classificationList ?? new XplBuilderClassificationList(null, null);
             // A single entry with no polygon means classify the whole model without areas.
-            var noPythonClassification = (classificationList.Count == 1) && (classificationList.AsArray()[0].PolygonWKB == IntPtr.Zero);
+            var noClassification = (classificationList.Count == 1) && (classificationList.AsArray()[0].PolygonWKB == IntPtr.Zero);
             int outArraySize = 0;
             IntPtr outArray = IntPtr.Zero;
             uint hr = 0;
@@ -260,11 +260,11 @@ namespace ThreeDML
                 if (path.EndsWith(".elmerio", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // For .elmerio the model bytes travel in modelGeo, so no file path is passed.
-                    hr = NativeMethods.Terra3DMLConvert2XPLMulti("", modelGeo, noPythonClassification, classificationList.AsArray(), classificationList.Count, ref Loader3DSettings, out outArray, out outArraySize);
+                    hr = NativeMethods.Terra3DMLConvert2XPLMulti("", modelGeo, noClassification, classificationList.AsArray(), classificationList.Count, ref Loader3DSettings, out outArray, out outArraySize);
                 }
                 else
                 {
-                    hr = NativeMethods.Terra3DMLConvert2XPLMulti(path, modelGeo, noPythonClassification, classificationList.AsArray(), classificationList.Count, ref Loader3DSettings, out outArray, out outArraySize);
+                    hr = NativeMethods.Terra3DMLConvert2XPLMulti(path, modelGeo, noClassification, classificationList.AsArray(), classificationList.Count, ref Loader3DSettings, out outArray, out outArraySize);
                 }
 
                 // A failure code is only logged; any returned elements are still enumerated.

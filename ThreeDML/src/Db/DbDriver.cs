@@ -109,12 +109,12 @@ namespace ThreeDML.Db
         {
             // The layer is appended as a query argument, using "&" when the URL already has a
             // query string.
-            var qusetOrAmpersand = url.Contains("?") ? "&" : "?";
+            var questionMarkOrAmpersand = url.Contains("?") ? "&" : "?";
             return new DbDriver
             {
                 Adapter = new DbAdapterSFS(),
                 ReadOnly = readOnly,
-                ConnectionString = $"{url}{qusetOrAmpersand}layer={layerName}",
+                ConnectionString = $"{url}{questionMarkOrAmpersand}layer={layerName}",
             };
         }
 

@@ -8,7 +8,6 @@ using System.Data.SqlClient;
 using Npgsql;
 using System.Data.SQLite;
 using System.Timers;
-using Linked = ThreeDML.SynchronizationToken;
 using System.Data.Common;
 
 namespace ThreeDML.Db
@@ -107,7 +106,7 @@ namespace ThreeDML.Db
                     // Progress is reported once per tree, and cancellation is checked only after
                     // that tree is inserted. The trees already added stay in the transaction and
                     // are counted in the returned total.
-                    SynchronizationToken.ReportProgress(Linked.Progress.ItemProcessed, 1);
+                    SynchronizationToken.ReportProgress(SynchronizationToken.Progress.ItemProcessed, 1);
 
                     if (SynchronizationToken.CancelationRequested)
                     {

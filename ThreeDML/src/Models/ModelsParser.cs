@@ -152,7 +152,7 @@ namespace ThreeDML.Models
                     // "[Name]" is matched literally and case-insensitively. For example,
                     // "[height]*2" with height 3 becomes "3*2". Null attributes are skipped, so
                     // their placeholders stay in the text.
-                    var attributeTemplateionName = Regex.Escape("[" + attributeItem.Key + "]");
+                    var attributePlaceholder = Regex.Escape("[" + attributeItem.Key + "]");
                     string attributeValue = Convert.ToString(attributeItem.Value, CultureInfo.InvariantCulture);
 
                     foreach (string item in CalculatedAttributeNames)
@@ -165,7 +165,7 @@ namespace ThreeDML.Models
                             }
                         }
 
-                        feature.Attributes[item] = Regex.Replace(Convert.ToString(feature.Attributes[item], CultureInfo.InvariantCulture), attributeTemplateionName, attributeValue, RegexOptions.IgnoreCase);
+                        feature.Attributes[item] = Regex.Replace(Convert.ToString(feature.Attributes[item], CultureInfo.InvariantCulture), attributePlaceholder, attributeValue, RegexOptions.IgnoreCase);
                     }
                 }
             }
