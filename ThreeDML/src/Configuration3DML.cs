@@ -14,7 +14,7 @@ namespace ThreeDML
         /// 1: each mesh source keeps its own tree; 2: one pyramid over all sources; 3: an octree merge
         /// per source.
         /// </summary>
-        public int Acute_BuildAlgorithm { get; set; } = 1;
+        public int Acute_BuildAlgorithm { get; set; } = Acute.AcuteBuildAlgorithm.Optimal;
 
         /// <summary>
         /// The most tiles read from a mesh source; -1 for no limit.

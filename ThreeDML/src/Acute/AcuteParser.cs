@@ -788,7 +788,7 @@ namespace ThreeDML.Acute
                     index.IsLast = !child.Elements(XmlStrings.Node).Any();
                     FeatureClassificator = fc;
 
-                    if (BuildAlgorithm == 1 && IsTopNodeWithOneLeaf(child))
+                    if (BuildAlgorithm == AcuteBuildAlgorithm.Optimal && IsTopNodeWithOneLeaf(child))
                     {
                         index.MeshPath = string.Empty;
                     }

@@ -60,7 +60,7 @@ namespace ThreeDML.Db.SFS
             project["BestResolution"] = double.Parse(xmlResolution.Attribute("min").Value, CultureInfo.InvariantCulture);
             project["WorstResolution"] = double.Parse(xmlResolution.Attribute("max").Value, CultureInfo.InvariantCulture);
             project["StartMeshIndexId"] = long.Parse(xmlProjectElement.Element(sfs + "StartMeshIndexId").Value, CultureInfo.InvariantCulture);
-            project["State"] = 65535;
+            project["State"] = (int)Project3DMLState.Ready;
             project["CheckSum"] = string.Empty;
 
             List<Dictionary<string, object>> featureLayers = new List<Dictionary<string, object>>();
