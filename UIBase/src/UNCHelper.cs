@@ -7,7 +7,7 @@ namespace UIBase
     {
         public static string ConvertPathToUNC(string path)
         {
-            byte[] pathBytes = System.Array.Empty<byte>();
+            byte[] pathBytes;
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 // The native side reads a null-terminated wide string: UTF-16 on Windows and

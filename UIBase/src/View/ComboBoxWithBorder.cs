@@ -16,7 +16,7 @@ namespace UIBase.View
             // selection.
             this.MouseWheel += (s, e) =>
             {
-                ((System.Windows.Forms.HandledMouseEventArgs)(object)e).Handled = true;
+                ((HandledMouseEventArgs)e).Handled = true;
             };
         }
 
