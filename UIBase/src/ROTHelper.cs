@@ -34,7 +34,7 @@ namespace UIBase
         {
             // Only an entry registered as "clsid:<guid>:!Default" is found, where <guid> is the
             // class GUID; the match ignores case.
-            var moniker = GetMonkerByName($"clsid:{classGuid}:!Default");
+            var moniker = GetMonikerByName($"clsid:{classGuid}:!Default");
             if (moniker == null)
                 return null;
 
@@ -60,7 +60,7 @@ namespace UIBase
             return SGWorld9;
         }
 
-        private static IMoniker GetMonkerByName(string name)
+        private static IMoniker GetMonikerByName(string name)
         {
             if (GetRunningObjectTable(0, out IRunningObjectTable table) == 0)
             {

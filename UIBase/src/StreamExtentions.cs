@@ -29,9 +29,9 @@ namespace UIBase
                 readBytes += more;
             }
             // Pinned so the garbage collector cannot move the array while its raw address is read.
-            var bufferPtr  = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
-            var structure = (T)Marshal.PtrToStructure(bufferPtr.AddrOfPinnedObject(), typeof(T));
-            bufferPtr.Free();
+            var bufferHandle = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
+            var structure = (T)Marshal.PtrToStructure(bufferHandle.AddrOfPinnedObject(), typeof(T));
+            bufferHandle.Free();
             return structure;
         }
     }

@@ -11,10 +11,10 @@ namespace UIBase.Controller
     {
         public void Adapt(AdvPropertyGrid propertyGrid)
         {
-            propertyGrid.ConvertPropertyValueToString += propertyGrid_ProvideUITypeEditor;
+            propertyGrid.ConvertPropertyValueToString += propertyGrid_ConvertPropertyValueToString;
         }
 
-        void propertyGrid_ProvideUITypeEditor(object sender, ConvertValueEventArgs e)
+        void propertyGrid_ConvertPropertyValueToString(object sender, ConvertValueEventArgs e)
         {
             if(e.TypedValue is Enum)
             {

@@ -12,8 +12,7 @@ namespace UIBase.Controller
         public void Adapt(AdvPropertyGrid propertyGrid)
         {
             propertyGrid.ProvideUITypeEditor += propertyGrid_ProvideUITypeEditor;
-            // Both handlers share one name; the overload is picked by each event's argument type.
-            propertyGrid.ConvertPropertyValueToString += propertyGrid_ProvideUITypeEditor;
+            propertyGrid.ConvertPropertyValueToString += propertyGrid_ConvertPropertyValueToString;
         }
 
         void propertyGrid_ProvideUITypeEditor(object sender, ProvideUITypeEditorEventArgs e)
@@ -32,7 +31,7 @@ namespace UIBase.Controller
             }
         }
 
-        void propertyGrid_ProvideUITypeEditor(object sender, ConvertValueEventArgs e)
+        void propertyGrid_ConvertPropertyValueToString(object sender, ConvertValueEventArgs e)
         {
             if(e.TypedValue is Projection)
             {

@@ -10,7 +10,7 @@ namespace UIBase.Controller
     public class SLPipeLoggerWrapper : IDisposable
     {
         private LogPipeSafeHandle _handle;
-        private LogPipeSafeHandle _deafult_log;
+        private LogPipeSafeHandle _defaultLog;
 
         public enum Severity
         {
@@ -45,14 +45,14 @@ namespace UIBase.Controller
         public void TurnOnDebugLog()
         {
             // Calling this again replaces the earlier handle, leaving its release to finalization.
-            _deafult_log = NativeMethods.logger_CreateDefaultFile();
+            _defaultLog = NativeMethods.logger_CreateDefaultFile();
         }
 
         public string GetDeafultLogFileName()
         {
-            if(_deafult_log != null)
+            if(_defaultLog != null)
             {
-                return _deafult_log.GetFileName();
+                return _defaultLog.GetFileName();
             }
 
             // An empty string means debug logging was never turned on.
